@@ -24,7 +24,7 @@ namespace NorveLin.Patchs
                 return;
 
             (int sampleRate, int channels) = VoiceFormatResolver.Resolve(__instance, buf.Length);
-            VoiceRecorder.PushFrame(voiceChat.isTalking, buf, sampleRate, channels);
+            NorveLin.VoiceRecorder.PushFrame(voiceChat.isTalking, buf, sampleRate, channels);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace NorveLin.Patchs
             {
                 // A null count means there was no legacy bank to migrate; otherwise the count is
                 // the number of Voice Samples after the merge.
-                int? sampleCount = VoiceBanks.MigrateLegacyBank(key);
+                int? sampleCount = NorveLin.VoiceBanks.MigrateLegacyBank(key);
                 LOG.Debug(sampleCount is null
                     ? $"No legacy Voice Bank to migrate for {key}."
                     : $"Legacy Voice Bank of nickname {key.Nickname} migrated to Steam ID {key.SteamId}: {sampleCount} Voice Samples after merge.");

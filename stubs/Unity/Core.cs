@@ -487,8 +487,9 @@ namespace UnityEngine
             {
                 case GameObject gameObject:
                     foreach (var child in gameObject.transform.Children.ToArray()) DestroyNow(child.gameObject);
-                    foreach (var component in gameObject.Components.ToArray().Reverse()) DestroyNow(component);
+                    foreach (var component in Enumerable.Reverse(gameObject.Components.Skip(1).ToArray())) DestroyNow(component);
                     gameObject.transform.parent?.Children.Remove(gameObject.transform);
+                    gameObject.transform.Destroyed = true;
                     Objects.Remove(gameObject);
                     break;
                 case Transform transform when !transform.gameObject.Destroyed:

@@ -1434,7 +1434,7 @@ namespace NorveLin.Enemies.Whispral
                         Machine.Owner.Movement.Stop();
 
                     // Once in place, start the count
-                    if (!_countRefused && Machine.Owner.LungeCountdown.Current == LungeCountdown.Phase.Idle
+                    if (!_countRefused && Machine.Owner.LungeCountdown.Current == LungeCountdown.Phase.NotStarted
                         && Machine.Owner.Movement.HasReachedDestination())
                         StartCount(distanceToPlayer);
                 }
@@ -1489,7 +1489,7 @@ namespace NorveLin.Enemies.Whispral
                 var countdown = owner.LungeCountdown;
 
                 var lungeCount = UpdateLungeCount(distance);
-                if (countdown.Current is LungeCountdown.Phase.Counting or LungeCountdown.Phase.Paused)
+                if (countdown.Current is LungeCountdown.Phase.Running or LungeCountdown.Phase.Paused)
                     _farthest = lungeCount == LungeCountdown.Event.Started
                         ? distance
                         : Mathf.Max(_farthest, distance);

@@ -242,7 +242,7 @@ internal sealed class HallucinationBody
         _fake.rbVelocity = root.InverseTransformDirection(velocity);
         _fake.rbVelocityRaw = new Vector3(velocity.x, movement.IsGrounded ? 0f : movement.VerticalVelocity, velocity.z);
 
-        if (pose.Gait != Gait.Idle)
+        if (pose.Gait != Gait.Still)
         {
             _lastGait = pose.Gait;
         }

@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using NorveLin.QuavavanFramework.Extensions;
 using NorveLin.QuavavanFramework.Utils;
 
 namespace NorveLin.Enemies.Whispral
