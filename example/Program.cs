@@ -1,1 +1,333 @@
-class P{static void Main(){}}
+// The start: does the host's part, BepInEx's loader and the game (on the stand-ins in stubs/), and runs the
+// mod through one session, printing the mod's log. `--client` joins as a client instead of the Master.
+// The session's input is made here: players, a level, microphone frames, Voice Samples from the others.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using NorveLin.Enemies.Whispral;
+using Photon.Pun;
+using Photon.Realtime;
+using Photon.Voice;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+internal static class Program
+{
+    private const float Frame = 0.02f;
+    private const int Rate = 48000;
+    private static readonly LocalVoiceFramed<short> Microphone =
+        new() { Info = new VoiceInfo { SamplingRate = Rate, Channels = 1, FrameDurationSamples = Rate / 50 } };
+    private static readonly AudioClip Click = AudioClip.Create("Flashlight Click", Rate / 10, 1, Rate, false);
+    private static float _micClock;
+    private static int _viewIds = 1000;
+
+    private static int Main(string[] args)
+    {
+        bool client = args.Contains("--client");
+        Random.InitState(1);
+        var banks = Path.Combine(Paths.ConfigPath, "VoiceBanks");
+        if (Directory.Exists(banks)) Directory.Delete(banks, true); // the previous run's
+        Host($"session as {(client ? "a client" : "the Master")}; settings from {Path.GetFullPath(Paths.ConfigPath)}");
+
+        // The game's scene
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>();
+        foreach (var type in new[] { typeof(GameDirector), typeof(RoundDirector), typeof(NetworkConnect), typeof(Materials),
+                     typeof(CameraAim), typeof(CameraZoom), typeof(CameraGlitch), typeof(PostProcessing), typeof(EnemyDirector),
+                     typeof(WorldSpaceUIParent), typeof(MetaManager) })
+            new GameObject(type.Name).AddComponent(type);
+        GameDirector.instance.CameraImpact = camera.AddComponent<CameraShake>();
+        GameDirector.instance.CameraShake = camera.AddComponent<CameraShake>();
+        var footstep = AudioClip.Create("Footstep", Rate / 4, 1, Rate, false);
+        Materials.Instance.footstepMedium.Sounds = new[] { footstep };
+        var nameplate = new GameObject("Name Plate");
+        nameplate.SetActive(false);
+        nameplate.AddComponent<WorldSpaceUIPlayerName>().text = nameplate.AddComponent<TMPro.TextMeshProUGUI>();
+        WorldSpaceUIParent.instance.playerNamePrefab = nameplate;
+        for (int x = -15; x <= 15; x += 5)
+            for (int z = -15; z <= 15; z += 5)
+                new GameObject($"Level Point {x},{z}").AddComponent<LevelPoint>().transform.position = new Vector3(x, 0f, z);
+
+        // BepInEx's loader: finds the plug-in class and adds it to its manager object
+        var pluginType = typeof(Hallucination).Assembly.GetTypes()
+            .Single(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null);
+        Host($"the loader creates {pluginType.FullName}");
+        new GameObject("BepInEx_Manager").AddComponent(pluginType);
+        Run(0.1f);
+
+        // The network: three players in a room
+        var ana = new Player(1, "Ana", "76561190000000001");
+        var ben = new Player(2, "Ben", "76561190000000002");
+        var cleo = new Player(3, "Cleo", "76561190000000003");
+        PhotonNetwork.StandInConnect(ana);
+        var room = new Room("Level");
+        if (client)
+        {
+            room.Players[ben.ActorNumber] = ben;
+            room.MasterClientId = ben.ActorNumber;
+            room.CustomProperties["NorveLin.LethalHallucinations"] = false; // as Ben's mod published it
+        }
+        PhotonNetwork.StandInJoinRoom(room);
+        PhotonNetwork.StandInAddPlayer(ben);
+        PhotonNetwork.StandInAddPlayer(cleo);
+        if (!client)
+        {
+            Host("the Master switches Lethal Hallucinations off, then on again");
+            NorveLin.NorveLin.ConfigLethalHallucinations.Value = false;
+            NorveLin.NorveLin.ConfigLethalHallucinations.Value = true;
+        }
+
+        // A Voice Bank kept under Ana's nickname before she had a Steam ID
+        var legacy = Path.Combine(banks, "player_Ana");
+        Directory.CreateDirectory(legacy);
+        File.WriteAllBytes(Path.Combine(legacy, "sample_000000000000000001.wav"), WavCodec.Encode(new VoiceSample(Speech(1.2f, 180f), Rate)));
+
+        // The avatars, announced to every client
+        var anaAvatar = CreateAvatar(ana, Vector3.zero);
+        var benAvatar = CreateAvatar(ben, new Vector3(40f, 0f, 0f));
+        var cleoAvatar = CreateAvatar(cleo, new Vector3(-40f, 0f, 5f));
+        camera.transform.SetParent(anaAvatar.transform, false);
+        camera.transform.localPosition = Vector3.up * 1.6f;
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        Run(0.5f);
+
+        // The others' Voice Samples arrive in chunks from their owners; one chunk from someone else is ignored
+        foreach (var (avatar, owner, pitch) in new[] { (benAvatar, ben, 120f), (cleoAvatar, cleo, 240f) })
+        {
+            var chunks = VoiceSampleChunks.Split(WavCodec.Encode(new VoiceSample(Speech(2f, pitch), Rate)));
+            Host($"{owner.NickName}'s client shares a Voice Sample in {chunks.Count} chunks");
+            for (int i = 0; i < chunks.Count; i++) avatar.photonView.ReceiveRpc(owner, "ReceiveVoiceSampleChunk", chunks[i], i, chunks.Count);
+        }
+        Host("Cleo's client sends a chunk for Ben's avatar: not its owner, so it is ignored");
+        benAvatar.photonView.ReceiveRpc(cleo, "ReceiveVoiceSampleChunk", new byte[] { 1, 2, 3 }, 0, 1);
+        Thread.Sleep(300); // the received samples are saved in the background
+        Run(40f);
+        Host($"Voice Banks: {string.Join(", ", Directory.GetDirectories(banks).Select(d => $"{Path.GetFileName(d)} {Directory.GetFiles(d).Length}"))}");
+
+        // The Hallucination prefab's parts, which the engine would load with it (the bundle is a blank placeholder)
+        var cube = new GameObject("Cube");
+        cube.AddComponent<Animator>();
+        cube.transform.SetParent(Child(HallucinationPrefabLoader.Prefab.transform, "MyDroid/Enable"), false);
+        Child(HallucinationPrefabLoader.Prefab.transform, "Controller");
+
+        // A Whispral spawns near the local player and haunts her (on a client, as the Master's RPCs say)
+        var whispral = CreateWhispral(new Vector3(4f, 0f, 3f));
+        if (client) Master(whispral, EnemyWhispral.State.Attached, anaAvatar);
+        Wait(() => anaAvatar.GetComponent<Haunting>() != null, 60f);
+        Run(25f);
+        Host("Ben takes a step and his flashlight clicks, as the game plays them");
+        benAvatar.Footstep(Materials.SoundType.Medium);
+        new Sound { Sounds = new[] { Click } }.Play(benAvatar.flashlightController.transform);
+
+        // A second Whispral jumps onto Ben
+        var second = CreateWhispral(benAvatar.transform.position + Vector3.right);
+        if (client) Master(second, EnemyWhispral.State.Attached, benAvatar);
+        Run(3f);
+        Host($"Ben's pupils seen from Ana's client: x{benAvatar.playerAvatarVisuals.playerEyes.pupilSizeMultiplier:F1}");
+
+        // Ben dies meanwhile; his head's awareness is held while he is imitated
+        benAvatar.playerHealth.Hurt(1000, false, -1);
+        if (client) Master(second, EnemyWhispral.State.Despawn, benAvatar);
+        Run(2f);
+        Host($"Ben's head awareness timer, counted down by the game each frame: {typeof(PlayerDeathHead).GetField("seenCooldownTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(benAvatar.playerDeathHead):F2}");
+
+        // Cleo's Hallucination is sent where no path leads; then Cleo leaves the room in the middle of the Haunting
+        Object.FindObjectsOfType<Hallucination>().Single(h => h.ImitatedPlayer == cleoAvatar).DebugWalkTo(new Vector3(0f, 50f, 0f));
+        Run(1f);
+        PhotonNetwork.StandInRemovePlayer(cleo);
+        Object.Destroy(cleoAvatar.transform.parent.gameObject);
+        Run(2f);
+        Host($"Hallucinations left: {string.Join(", ", Object.FindObjectsOfType<Hallucination>().Select(h => h.name))}");
+
+        // Ben's Hallucination is made to stalk twice: Ana turns to look at it and it flees; then, unseen, it counts,
+        // lunges with Ben's voice and, with Lethal Hallucinations on, kills
+        var stalker = Object.FindObjectsOfType<Hallucination>().Single(h => h.ImitatedPlayer == benAvatar);
+        stalker.DebugTeleport(new Vector3(0f, 0f, 20f));
+        stalker.DebugStartStalking();
+        Run(0.1f);
+        Wait(() => stalker.DebugStateName == "StalkStare", 30f);
+        Host("Ana turns round and looks at it");
+        camera.transform.LookAt(stalker.ControllerTransform.position + Vector3.up * 1.5f);
+        Wait(() => stalker.DebugStateName == "Idle", 30f);
+        Host($"it stands {Vector3.Distance(stalker.ControllerTransform.position, anaAvatar.transform.position):F1} m from Ana; she turns away");
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        stalker.DebugStartStalking();
+        Run(0.1f);
+        Wait(() => anaAvatar.deadSet || stalker.DebugStateName == "Idle", 60f);
+        if (!anaAvatar.deadSet)
+        {
+            Host("Ana is still alive; she falls into a pit");
+            anaAvatar.playerHealth.Hurt(1000, false, -1);
+        }
+        if (client) Master(whispral, EnemyWhispral.State.Despawn, anaAvatar);
+        Run(3f);
+        Host($"Ana dead: {anaAvatar.deadSet}; Whispral {whispral.GetComponent<PhotonView>().ViewID} now {whispral.CurrentState}");
+
+        // The extraction completes and the victim watches the others
+        RoundDirector.instance.ExtractionCompletedAllRPC();
+        anaAvatar.SetSpectate();
+        Run(1f);
+        Host($"session over: {Engine.Errors.Count} exceptions");
+        return Engine.Errors.Count == 0 ? 0 : 1;
+    }
+
+    private static void Host(string line) => Console.WriteLine($"[Host   :Example] {line}");
+
+    /// <summary>Frames on the stand-in clock, with the local microphone fed one voice frame each.</summary>
+    private static void Run(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += Frame)
+        {
+            PushMicrophone();
+            Engine.Step(Frame);
+        }
+        var sent = PhotonNetwork.StandInOutbox.GroupBy(r => r.Method).Select(g => $"{g.Count()} x {g.Key}").ToList();
+        if (sent.Count > 0) Host($"sent to the others over {seconds:F1} s: {string.Join(", ", sent)}");
+        PhotonNetwork.StandInOutbox.Clear();
+    }
+
+    private static void Wait(Func<bool> condition, float limit)
+    {
+        for (float t = 0f; !condition() && t < limit; t += 0.5f) Run(0.5f);
+        if (!condition()) Host($"waited {limit} s in vain");
+    }
+
+    /// <summary>
+    /// Ana's microphone, a 10.8 s loop: 2.5 s of speech, 1 s of silence, 2 s flagged as talking that holds no
+    /// speech (a hum), 3 s of silence, 0.3 s of speech, 2 s of silence.
+    /// </summary>
+    private static void PushMicrophone()
+    {
+        float at = _micClock % 10.8f;
+        _micClock += Frame;
+        bool hum = at is >= 3.5f and < 5.5f;
+        bool talking = at < 2.5f || hum || at is >= 8.5f and < 8.8f;
+        float amplitude = hum ? 0.003f : talking ? 0.4f : 0f;
+        if (PlayerVoiceChat.instance) PlayerVoiceChat.instance.isTalking = talking;
+        var frame = new short[Rate / 50];
+        for (int i = 0; i < frame.Length; i++)
+            frame[i] = (short)(amplitude * short.MaxValue * Math.Sin(2 * Math.PI * 150 * (_micClock + i / (float)Rate)));
+        Microphone.PushDataAsync(frame);
+    }
+
+    /// <summary>A voice-like tone with a syllable rhythm.</summary>
+    private static float[] Speech(float seconds, float pitch)
+    {
+        var samples = new float[(int)(seconds * Rate)];
+        for (int i = 0; i < samples.Length; i++)
+            samples[i] = 0.3f * (float)(Math.Sin(2 * Math.PI * pitch * i / Rate) * Math.Abs(Math.Sin(2 * Math.PI * 3 * i / Rate)));
+        return samples;
+    }
+
+    private static Transform Child(Transform parent, string path)
+    {
+        foreach (var name in path.Split('/'))
+        {
+            var child = parent.Find(name) ?? new GameObject(name).transform;
+            child.SetParent(parent, false);
+            parent = child;
+        }
+        return parent;
+    }
+
+    /// <summary>A player's avatar as the game builds it: the avatar under its player object, its visuals with a rig,
+    /// flashlight, voice and map tool, then announced by AddToStatsManagerRPC.</summary>
+    private static PlayerAvatar CreateAvatar(Player player, Vector3 position)
+    {
+        var root = new GameObject($"Player {player.NickName}");
+        root.transform.position = position;
+        var body = new GameObject("PlayerAvatar");
+        body.SetActive(false);
+        body.transform.SetParent(root.transform, false);
+        var view = body.AddComponent<PhotonView>();
+        view.ViewID = ++_viewIds;
+        view.Owner = player;
+        var avatar = body.AddComponent<PlayerAvatar>();
+        avatar.playerName = player.NickName;
+        avatar.photonView = view;
+        avatar.playerHealth = body.AddComponent<PlayerHealth>();
+        avatar.playerHealth.playerAvatar = avatar;
+        avatar.playerCosmetics = body.AddComponent<PlayerCosmetics>();
+
+        var visuals = Child(body.transform, "Visuals").gameObject.AddComponent<PlayerAvatarVisuals>();
+        avatar.playerAvatarVisuals = visuals;
+        visuals.playerAvatar = avatar;
+        visuals.meshParent = Child(visuals.transform, "Mesh").gameObject;
+        visuals.meshParent.AddComponent<MeshRenderer>();
+        var rig = Child(visuals.transform, "[RIG]");
+        visuals.leanTransform = Child(rig, "ANIM BODY BOT");
+        visuals.tiltTransform = Child(rig, "ANIM BODY BOT/ANIM BODY TOP");
+        visuals.legTwistTransform = Child(rig, "ANIM BOT");
+        var chest = Child(rig, "ANIM BODY BOT/ANIM BODY TOP/code_body_top_up");
+        chest.localPosition = Vector3.up * 1.2f;
+        visuals.headSideTransform = Child(chest, "ANIM HEAD BOT");
+        visuals.headLookAtTransform = Child(chest, "ANIM HEAD BOT/code_head_top");
+        visuals.headLookAtTransform.localPosition = Vector3.up * 0.4f;
+        Child(rig, "ANIM BODY BOT/Mesh Body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        visuals.playerEyes = visuals.gameObject.AddComponent<PlayerEyes>();
+
+        var flashlight = Child(body.transform, "Flashlight").gameObject.AddComponent<FlashlightController>();
+        flashlight.mesh = flashlight.gameObject.AddComponent<MeshRenderer>();
+        flashlight.meshShadows = Child(flashlight.transform, "Shadows").gameObject.AddComponent<MeshRenderer>();
+        flashlight.spotlight = flashlight.gameObject.AddComponent<Light>();
+        flashlight.LightActive = true;
+        avatar.flashlightController = flashlight;
+
+        var voice = Child(body.transform, "Voice").gameObject;
+        voice.AddComponent<AudioSource>();
+        avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
+
+        var mapTool = Child(root.transform, "Map Tool").gameObject.AddComponent<MapToolController>();
+        mapTool.PlayerAvatar = avatar;
+        mapTool.VisualTransform = Child(mapTool.transform, "Visuals");
+        avatar.mapToolController = mapTool;
+
+        body.SetActive(true);
+        GameDirector.instance.PlayerList.Add(avatar);
+        view.RPC(nameof(PlayerAvatar.AddToStatsManagerRPC), RpcTarget.All, player.NickName, player.UserId);
+        return avatar;
+    }
+
+    /// <summary>
+    /// A Whispral as the engine would build it from its prefab: the enemy under its parent, with its components and
+    /// serialized fields; the Master adds it as a spawn point and spawns it.
+    /// </summary>
+    private static EnemyWhispral CreateWhispral(Vector3 position)
+    {
+        var root = new GameObject("Enemy - Whispral");
+        root.transform.position = position;
+        var parent = root.AddComponent<EnemyParent>();
+        var enemyObject = new GameObject("Enemy");
+        enemyObject.SetActive(false);
+        enemyObject.transform.SetParent(root.transform, false);
+        enemyObject.AddComponent<PhotonView>().ViewID = ++_viewIds;
+        var enemy = enemyObject.AddComponent<Enemy>();
+        parent.Enemy = enemy;
+        enemyObject.AddComponent<EnemyJump>();
+        enemyObject.AddComponent<EnemyHealth>();
+        var whispral = enemyObject.AddComponent<EnemyWhispral>();
+        var anim = enemyObject.AddComponent<EnemyWhispralAnim>();
+        Serialized(whispral, "anim", anim);
+        Serialized(anim, "enemy", enemy);
+        Serialized(anim, "enemyWhispral", whispral);
+        Serialized(anim, "soundHurt", new Sound());
+        Serialized(anim, "soundDeath", new Sound());
+        Serialized(anim, "visuals", Child(enemyObject.transform, "Visuals").gameObject);
+        Serialized(anim, "rigidBody", Child(enemyObject.transform, "Rigidbody").gameObject);
+        EnemyDirector.instance.FirstSpawnPointAdd(parent);
+        parent.Spawn();
+        return whispral;
+    }
+
+    /// <summary>What the Master's client tells this one of a Whispral.</summary>
+    private static void Master(EnemyWhispral whispral, EnemyWhispral.State state, PlayerAvatar victim) =>
+        whispral.GetComponent<PhotonView>().ReceiveRpc(PhotonNetwork.CurrentRoom.Players[2], nameof(EnemyWhispral.SetStateRPC),
+            (int)state, victim.photonView.ViewID);
+
+    private static void Serialized(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(target, value);
+}

@@ -65,8 +65,13 @@ namespace NorveLin
                 + $"voice volume {ConfigVoiceVolume.Value}, captures every {ShareDelay.Min}-{ShareDelay.Max} s, "
                 + $"{_samplesPerPlayer.Value} Voice Samples per player in {VoiceBanks.RootFolder}");
 
-            var harmony = new Harmony(GUID);
-            harmony.PatchAll(typeof(NorveLin).Assembly);
+            // PatchAll takes every class marked [HarmonyPatch] and throws if one fails, so once it returns
+            // each marked class is applied.
+            var assembly = typeof(NorveLin).Assembly;
+            new Harmony(GUID).PatchAll(assembly);
+            foreach (var patchClass in assembly.GetTypes().Where(type => type.IsDefined(typeof(HarmonyPatch), false)))
+                LOG.Debug($"Harmony patch {patchClass.Name} applied");
+
             LethalHallucinations.Init();
             StartCoroutine(HallucinationPrefabLoader.PreloadAsync());
         }

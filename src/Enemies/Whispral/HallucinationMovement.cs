@@ -352,8 +352,9 @@ namespace NorveLin.Enemies.Whispral
             _kind = kind;
             _following = true;
             Destination = corners[corners.Length - 1];
-            LOG.Debug($"{name} set a {kind} destination {Vector3.Distance(_controller.position, Destination):F1} m away "
-                      + $"({_path.RemainingDistance:F1} m of path, {corners.Length} corners)");
+            LOG.Debug($"{name} set a {kind} destination {Vector3.Distance(_controller.position, Destination):F1} m away, "
+                      + $"{Vector3.Distance(Victim, Destination):F1} m from the Victim ({_path.RemainingDistance:F1} m of path, "
+                      + $"{corners.Length} corners)");
         }
 
         // Raises the error for a destination no path reaches
