@@ -118,7 +118,10 @@ internal static class Program
         var whispral = CreateWhispral(new Vector3(4f, 0f, 3f));
         if (client) Master(whispral, EnemyWhispral.State.Attached, anaAvatar);
         Wait(() => anaAvatar.GetComponent<Haunting>() != null, 60f);
-        Run(25f);
+        Run(5f);
+        Host("the debug panel asks each Hallucination to change its mind on its next trip");
+        foreach (var hallucination in Object.FindObjectsOfType<Hallucination>()) hallucination.DebugChangeMindNow();
+        Run(20f);
         Host("Ben takes a step and his flashlight clicks, as the game plays them");
         benAvatar.Footstep(Materials.SoundType.Medium);
         new Sound { Sounds = new[] { Click } }.Play(benAvatar.flashlightController.transform);
