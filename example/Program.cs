@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BepInEx;
+using Example;
 using NorveLin.Enemies.Whispral;
 using Photon.Pun;
 using Photon.Realtime;
@@ -18,39 +19,22 @@ using Random = UnityEngine.Random;
 internal static class Program
 {
     private const float Frame = 0.02f;
-    private const int Rate = 48000;
+    private const int Rate = GameHost.Rate;
     private static readonly LocalVoiceFramed<short> Microphone =
         new() { Info = new VoiceInfo { SamplingRate = Rate, Channels = 1, FrameDurationSamples = Rate / 50 } };
     private static readonly AudioClip Click = AudioClip.Create("Flashlight Click", Rate / 10, 1, Rate, false);
     private static float _micClock;
-    private static int _viewIds = 1000;
 
     private static int Main(string[] args)
     {
         bool client = args.Contains("--client");
-        Random.InitState(1);
+        Random.InitState(53);
         var banks = Path.Combine(Paths.ConfigPath, "VoiceBanks");
         if (Directory.Exists(banks)) Directory.Delete(banks, true); // the previous run's
         Host($"session as {(client ? "a client" : "the Master")}; settings from {Path.GetFullPath(Paths.ConfigPath)}");
 
         // The game's scene
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
-        camera.AddComponent<Camera>();
-        foreach (var type in new[] { typeof(GameDirector), typeof(RoundDirector), typeof(NetworkConnect), typeof(Materials),
-                     typeof(CameraAim), typeof(CameraZoom), typeof(CameraGlitch), typeof(PostProcessing), typeof(EnemyDirector),
-                     typeof(WorldSpaceUIParent), typeof(MetaManager) })
-            new GameObject(type.Name).AddComponent(type);
-        GameDirector.instance.CameraImpact = camera.AddComponent<CameraShake>();
-        GameDirector.instance.CameraShake = camera.AddComponent<CameraShake>();
-        var footstep = AudioClip.Create("Footstep", Rate / 4, 1, Rate, false);
-        Materials.Instance.footstepMedium.Sounds = new[] { footstep };
-        var nameplate = new GameObject("Name Plate");
-        nameplate.SetActive(false);
-        nameplate.AddComponent<WorldSpaceUIPlayerName>().text = nameplate.AddComponent<TMPro.TextMeshProUGUI>();
-        WorldSpaceUIParent.instance.playerNamePrefab = nameplate;
-        for (int x = -15; x <= 15; x += 5)
-            for (int z = -15; z <= 15; z += 5)
-                new GameObject($"Level Point {x},{z}").AddComponent<LevelPoint>().transform.position = new Vector3(x, 0f, z);
+        var camera = GameHost.Level();
 
         // BepInEx's loader: finds the plug-in class and adds it to its manager object
         var pluginType = typeof(Hallucination).Assembly.GetTypes()
@@ -87,9 +71,9 @@ internal static class Program
         File.WriteAllBytes(Path.Combine(legacy, "sample_000000000000000001.wav"), WavCodec.Encode(new VoiceSample(Speech(1.2f, 180f), Rate)));
 
         // The avatars, announced to every client
-        var anaAvatar = CreateAvatar(ana, Vector3.zero);
-        var benAvatar = CreateAvatar(ben, new Vector3(40f, 0f, 0f));
-        var cleoAvatar = CreateAvatar(cleo, new Vector3(-40f, 0f, 5f));
+        var anaAvatar = GameHost.Avatar(ana, Vector3.zero);
+        var benAvatar = GameHost.Avatar(ben, new Vector3(40f, 0f, 0f));
+        var cleoAvatar = GameHost.Avatar(cleo, new Vector3(-40f, 0f, 5f));
         camera.transform.SetParent(anaAvatar.transform, false);
         camera.transform.localPosition = Vector3.up * 1.6f;
         camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
@@ -108,14 +92,10 @@ internal static class Program
         Run(40f);
         Host($"Voice Banks: {string.Join(", ", Directory.GetDirectories(banks).Select(d => $"{Path.GetFileName(d)} {Directory.GetFiles(d).Length}"))}");
 
-        // The Hallucination prefab's parts, which the engine would load with it (the bundle is a blank placeholder)
-        var cube = new GameObject("Cube");
-        cube.AddComponent<Animator>();
-        cube.transform.SetParent(Child(HallucinationPrefabLoader.Prefab.transform, "MyDroid/Enable"), false);
-        Child(HallucinationPrefabLoader.Prefab.transform, "Controller");
+        GameHost.DressHallucinationPrefab();
 
         // A Whispral spawns near the local player and haunts her (on a client, as the Master's RPCs say)
-        var whispral = CreateWhispral(new Vector3(4f, 0f, 3f));
+        var whispral = GameHost.Whispral(new Vector3(4f, 0f, 3f));
         if (client) Master(whispral, EnemyWhispral.State.Attached, anaAvatar);
         Wait(() => anaAvatar.GetComponent<Haunting>() != null, 60f);
         Run(5f);
@@ -127,7 +107,7 @@ internal static class Program
         new Sound { Sounds = new[] { Click } }.Play(benAvatar.flashlightController.transform);
 
         // A second Whispral jumps onto Ben
-        var second = CreateWhispral(benAvatar.transform.position + Vector3.right);
+        var second = GameHost.Whispral(benAvatar.transform.position + Vector3.right);
         if (client) Master(second, EnemyWhispral.State.Attached, benAvatar);
         Run(3f);
         Host($"Ben's pupils seen from Ana's client: x{benAvatar.playerAvatarVisuals.playerEyes.pupilSizeMultiplier:F1}");
@@ -226,111 +206,8 @@ internal static class Program
         return samples;
     }
 
-    private static Transform Child(Transform parent, string path)
-    {
-        foreach (var name in path.Split('/'))
-        {
-            var child = parent.Find(name) ?? new GameObject(name).transform;
-            child.SetParent(parent, false);
-            parent = child;
-        }
-        return parent;
-    }
-
-    /// <summary>A player's avatar as the game builds it: the avatar under its player object, its visuals with a rig,
-    /// flashlight, voice and map tool, then announced by AddToStatsManagerRPC.</summary>
-    private static PlayerAvatar CreateAvatar(Player player, Vector3 position)
-    {
-        var root = new GameObject($"Player {player.NickName}");
-        root.transform.position = position;
-        var body = new GameObject("PlayerAvatar");
-        body.SetActive(false);
-        body.transform.SetParent(root.transform, false);
-        var view = body.AddComponent<PhotonView>();
-        view.ViewID = ++_viewIds;
-        view.Owner = player;
-        var avatar = body.AddComponent<PlayerAvatar>();
-        avatar.playerName = player.NickName;
-        avatar.photonView = view;
-        avatar.playerHealth = body.AddComponent<PlayerHealth>();
-        avatar.playerHealth.playerAvatar = avatar;
-        avatar.playerCosmetics = body.AddComponent<PlayerCosmetics>();
-
-        var visuals = Child(body.transform, "Visuals").gameObject.AddComponent<PlayerAvatarVisuals>();
-        avatar.playerAvatarVisuals = visuals;
-        visuals.playerAvatar = avatar;
-        visuals.meshParent = Child(visuals.transform, "Mesh").gameObject;
-        visuals.meshParent.AddComponent<MeshRenderer>();
-        var rig = Child(visuals.transform, "[RIG]");
-        visuals.leanTransform = Child(rig, "ANIM BODY BOT");
-        visuals.tiltTransform = Child(rig, "ANIM BODY BOT/ANIM BODY TOP");
-        visuals.legTwistTransform = Child(rig, "ANIM BOT");
-        var chest = Child(rig, "ANIM BODY BOT/ANIM BODY TOP/code_body_top_up");
-        chest.localPosition = Vector3.up * 1.2f;
-        visuals.headSideTransform = Child(chest, "ANIM HEAD BOT");
-        visuals.headLookAtTransform = Child(chest, "ANIM HEAD BOT/code_head_top");
-        visuals.headLookAtTransform.localPosition = Vector3.up * 0.4f;
-        Child(rig, "ANIM BODY BOT/Mesh Body").gameObject.AddComponent<SkinnedMeshRenderer>();
-        visuals.playerEyes = visuals.gameObject.AddComponent<PlayerEyes>();
-
-        var flashlight = Child(body.transform, "Flashlight").gameObject.AddComponent<FlashlightController>();
-        flashlight.mesh = flashlight.gameObject.AddComponent<MeshRenderer>();
-        flashlight.meshShadows = Child(flashlight.transform, "Shadows").gameObject.AddComponent<MeshRenderer>();
-        flashlight.spotlight = flashlight.gameObject.AddComponent<Light>();
-        flashlight.LightActive = true;
-        avatar.flashlightController = flashlight;
-
-        var voice = Child(body.transform, "Voice").gameObject;
-        voice.AddComponent<AudioSource>();
-        avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
-
-        var mapTool = Child(root.transform, "Map Tool").gameObject.AddComponent<MapToolController>();
-        mapTool.PlayerAvatar = avatar;
-        mapTool.VisualTransform = Child(mapTool.transform, "Visuals");
-        avatar.mapToolController = mapTool;
-
-        body.SetActive(true);
-        GameDirector.instance.PlayerList.Add(avatar);
-        view.RPC(nameof(PlayerAvatar.AddToStatsManagerRPC), RpcTarget.All, player.NickName, player.UserId);
-        return avatar;
-    }
-
-    /// <summary>
-    /// A Whispral as the engine would build it from its prefab: the enemy under its parent, with its components and
-    /// serialized fields; the Master adds it as a spawn point and spawns it.
-    /// </summary>
-    private static EnemyWhispral CreateWhispral(Vector3 position)
-    {
-        var root = new GameObject("Enemy - Whispral");
-        root.transform.position = position;
-        var parent = root.AddComponent<EnemyParent>();
-        var enemyObject = new GameObject("Enemy");
-        enemyObject.SetActive(false);
-        enemyObject.transform.SetParent(root.transform, false);
-        enemyObject.AddComponent<PhotonView>().ViewID = ++_viewIds;
-        var enemy = enemyObject.AddComponent<Enemy>();
-        parent.Enemy = enemy;
-        enemyObject.AddComponent<EnemyJump>();
-        enemyObject.AddComponent<EnemyHealth>();
-        var whispral = enemyObject.AddComponent<EnemyWhispral>();
-        var anim = enemyObject.AddComponent<EnemyWhispralAnim>();
-        Serialized(whispral, "anim", anim);
-        Serialized(anim, "enemy", enemy);
-        Serialized(anim, "enemyWhispral", whispral);
-        Serialized(anim, "soundHurt", new Sound());
-        Serialized(anim, "soundDeath", new Sound());
-        Serialized(anim, "visuals", Child(enemyObject.transform, "Visuals").gameObject);
-        Serialized(anim, "rigidBody", Child(enemyObject.transform, "Rigidbody").gameObject);
-        EnemyDirector.instance.FirstSpawnPointAdd(parent);
-        parent.Spawn();
-        return whispral;
-    }
-
     /// <summary>What the Master's client tells this one of a Whispral.</summary>
     private static void Master(EnemyWhispral whispral, EnemyWhispral.State state, PlayerAvatar victim) =>
         whispral.GetComponent<PhotonView>().ReceiveRpc(PhotonNetwork.CurrentRoom.Players[2], nameof(EnemyWhispral.SetStateRPC),
             (int)state, victim.photonView.ViewID);
-
-    private static void Serialized(object target, string field, object value) =>
-        target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(target, value);
 }

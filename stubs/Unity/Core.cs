@@ -66,7 +66,7 @@ namespace UnityEngine
             Engine.Clone(original, null, position, rotation);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            Engine.Live.Where(c => !c.Destroyed && (includeInactive || c.gameObject.activeInHierarchy))
+            Engine.Live.Where(c => c.gameObject.InScene && (includeInactive || c.gameObject.activeInHierarchy))
                 .OfType<T>().ToArray();
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -424,12 +424,10 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - deltaTime / 2f; t += deltaTime) Step(deltaTime);
         }
 
-        /// <summary>Destroys every object and sets the clock back to zero.</summary>
+        /// <summary>Destroys every object of the scene (assets stay, as they outlive it) and sets the clock back to zero.</summary>
         public static void Reset()
         {
-            foreach (var root in Objects.Where(o => o.transform.parent == null).ToArray()) DestroyNow(root);
-            Objects.Clear();
-            Live.Clear();
+            foreach (var root in Objects.Where(o => o.transform.parent == null && o.InScene).ToArray()) DestroyNow(root);
             Coroutines.Clear();
             PendingDestroys.Clear();
             Errors.Clear();
@@ -439,13 +437,13 @@ namespace UnityEngine
 
         private static List<Component> Ready() => Live.Where(Ready).ToList();
 
-        private static bool Ready(Component c) => !c.Destroyed && c.Awoken && c.IsEnabledForMessages && c.gameObject.activeInHierarchy;
+        private static bool Ready(Component c) => c.gameObject.InScene && c.Awoken && c.IsEnabledForMessages && c.gameObject.activeInHierarchy;
 
         internal static Component Attach(GameObject owner, Component component)
         {
             component.gameObject = owner;
             owner.Components.Add(component);
-            if (!owner.IsAsset && !(component is Transform)) Live.Add(component);
+            if (!(component is Transform)) Live.Add(component);
             if (owner.InScene && owner.activeInHierarchy) Wake(component);
             return component;
         }

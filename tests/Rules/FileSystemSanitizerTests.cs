@@ -13,7 +13,7 @@ public class FileSystemSanitizerTests
     [InlineData("..", "fb")]
     [InlineData("", "fb")]
     [InlineData(null, "fb")]
-    public void ReplacesWhatAnyPlatformRefusesAndFallsBackWhenNothingIsLeft(string value, string expected)
+    public void ReplacesWhatAnyPlatformRefusesAndFallsBackWhenNothingIsLeft(string? value, string expected)
     {
         Assert.Equal(expected, FileSystemSanitizer.Sanitize(value, "fb"));
     }
