@@ -3,6 +3,7 @@ using Example;
 using NorveLin.Enemies.Whispral;
 using NorveLin.Enemies.Whispral.Visuals;
 using UnityEngine;
+using Random = UnityEngine.Random;
 using Xunit;
 using Plugin = NorveLin.NorveLin;
 
@@ -35,12 +36,36 @@ public class HallucinationJobs : JobTest
     }
 
     [Fact]
-    public void WithLethalHallucinationsItLungesAndKills()
+    public void ItWalksToPointsAroundTheVictimEasingToAStopAndWaitsWhereNoWayLeads()
+    {
+        Random.InitState(3);
+        var (ana, ben, _) = Host.Team();
+        var hallucination = Hallucination.Create(ben, new Vector3(0f, 0f, -10f));
+        bool Travelling() => hallucination.DebugStateName is "Wander" or "Sprint";
+        Assert.True(Host.RunUntil(Travelling, 30f));
+        var destination = hallucination.Movement.Destination;
+        Assert.InRange(Vector3.Distance(destination, ana.transform.position), 4.9f, 15.1f);
+        Assert.True(Host.RunUntil(() => hallucination.DebugStateName == "Idle", 30f));
+        Assert.True(Vector3.Distance(destination, hallucination.ControllerTransform.position) < 1f);
+        Assert.True(Host.RunUntil(() => hallucination.Movement.IsStill, 2f));
+
+        Assert.True(Host.RunUntil(Travelling, 30f));
+        hallucination.DebugWalkTo(new Vector3(0f, 50f, 0f));
+        Host.Run(0.1f);
+        Assert.Equal("Idle", hallucination.DebugStateName);
+    }
+
+    [Fact]
+    public void WithLethalHallucinationsItLungesSpeakingInTheImitatedVoiceAndKills()
     {
         var (victim, stalker) = Stalking();
+        NorveLin.NorveLin.VoiceBanks.Save(stalker.ImitatedPlayer.VoiceBankKey(), new VoiceSample(new float[48000], 48000));
         Assert.True(Host.RunUntil(() => victim.deadSet, 60f), $"alive, the stalker {stalker.DebugStateName}");
         Assert.Equal(0, victim.playerHealth.health);
         Assert.Equal("StalkLunge", stalker.DebugStateName);
+        var mimic = stalker.ControllerTransform.Find(Hallucination.MimicEmitterName).GetComponent<AudioSource>();
+        Assert.True(mimic.isPlaying);
+        Assert.True(mimic.clip.length >= 1.5f, "the Voice Sample of a second, padded half a second before and after");
     }
 
     [Fact]

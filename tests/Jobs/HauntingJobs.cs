@@ -36,6 +36,7 @@ public class HauntingJobs : JobTest
         Assert.False(Shown(ben));
         Assert.False(Shown(cleo));
         Assert.True(Shown(ana));
+        Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying && s.clip.name.StartsWith("Whisper"));
         Assert.Equal(0, FootstepsHeard(ben));
         var click = AudioClip.Create("Click", 4800, 1, 48000, false);
         Assert.True(new Sound { Sounds = new[] { click } }.Play(ben.flashlightController.transform).mute);
@@ -90,6 +91,33 @@ public class HauntingJobs : JobTest
         Assert.False(parent.Spawned);
         Assert.False(whispral.gameObject.activeSelf);
         Assert.InRange(parent.DespawnedTimer, 120f, 180f);
+    }
+
+    [Fact]
+    public void AttachedItKeepsItsSpawnTimerUpAndLeavesOnceItsVictimIsGone()
+    {
+        var (_, ben, _) = Host.Team();
+        var whispral = Host.Haunt(ben);
+        var parent = whispral.GetComponentInParent<EnemyParent>();
+        parent.SpawnedTimer = 0.5f;
+        Host.Run(0.1f);
+        Assert.True(parent.SpawnedTimer > 19f);
+
+        PhotonNetwork.StandInRemovePlayer(Host.Ben);
+        Object.Destroy(ben.transform.parent.gameObject);
+        Assert.True(Host.RunUntil(() => whispral.CurrentState == EnemyWhispral.State.Despawn, 1f));
+    }
+
+    [Fact]
+    public void HurtToDeathItLetsGoOfItsVictim()
+    {
+        var (ana, ben, _, whispral) = HauntedAna();
+        var health = whispral.GetComponent<EnemyHealth>();
+        health.Hurt(health.health, Vector3.forward);
+        Host.Run(0.1f);
+        Assert.Equal(EnemyWhispral.State.Despawn, whispral.CurrentState);
+        Assert.True(Shown(ben));
+        Assert.False(ana.GetComponent<Imitations>().IsImitatedPlayer(ben));
     }
 
     [Fact]
