@@ -118,61 +118,24 @@ public partial class CameraShake : MonoBehaviour
     }
 }
 
-/// <summary>The screen's post-processing and the overrides laid over it for a while.</summary>
+/// <summary>The screen's post-processing: the overrides laid over it, as last asked for.</summary>
 public partial class PostProcessing : MonoBehaviour
 {
     public static PostProcessing Instance;
 
     public Color vignetteColor;
-    public float vignetteRotationSpeed;
-    public float vignetteScaleRate;
-
-    private readonly Override _vignette = new();
-    private readonly Override _saturation = new();
-    private readonly Override _contrast = new();
-
-    /// <summary>How much of each override shows now.</summary>
-    public float vignetteIntensity => _vignette.Amount;
-    public float saturation => _saturation.Amount;
-    public float contrast => _contrast.Amount;
+    public float vignetteStarting;
+    public float saturationOverride;
+    public float contrastOverride;
 
     private void Awake() => Instance = this;
 
     public void VignetteOverride(Color color, float duration, float rotationSpeed, float scaleRate, float starting,
-        float lerpSpeed, GameObject obj)
-    {
-        (vignetteColor, vignetteRotationSpeed, vignetteScaleRate) = (color, rotationSpeed, scaleRate);
-        _vignette.Set(starting, lerpSpeed, lerpSpeed, duration, obj);
-    }
+        float lerpSpeed, GameObject obj) => (vignetteColor, vignetteStarting) = (color, starting);
 
     public void SaturationOverride(float amount, float speedIn, float speedOut, float time, GameObject obj) =>
-        _saturation.Set(amount, speedIn, speedOut, time, obj);
+        saturationOverride = amount;
 
     public void ContrastOverride(float amount, float speedIn, float speedOut, float time, GameObject obj) =>
-        _contrast.Set(amount, speedIn, speedOut, time, obj);
-
-    private void Update()
-    {
-        _vignette.Update();
-        _saturation.Update();
-        _contrast.Update();
-    }
-
-    /// <summary>A value eased toward its target while asked for, and back to none after.</summary>
-    private sealed class Override
-    {
-        public float Amount;
-        private float _target, _speedIn, _speedOut, _time;
-        private GameObject _requester;
-
-        public void Set(float target, float speedIn, float speedOut, float time, GameObject requester) =>
-            (_target, _speedIn, _speedOut, _time, _requester) = (target, speedIn, speedOut, time, requester);
-
-        public void Update()
-        {
-            _time -= Time.deltaTime;
-            bool active = _time > 0f && _requester;
-            Amount = Mathf.Lerp(Amount, active ? _target : 0f, (active ? _speedIn : _speedOut) * Time.deltaTime);
-        }
-    }
+        contrastOverride = amount;
 }

@@ -29,13 +29,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Reads interleaved samples from the frame offsetSamples on, wrapping round at the end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            for (int i = 0; i < data.Length; i++) data[i] = _data[(offsetSamples * channels + i) % _data.Length];
-            return true;
-        }
-
         internal float Sample(int frame, int channel) => frame >= 0 && frame < samples ? _data[frame * channels + channel] : 0f;
     }
 
@@ -68,7 +61,6 @@ namespace UnityEngine
         public float time { get; set; }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var curve) ? curve : null;
 
         /// <summary>Plays the clip from its start.</summary>
         public void Play()

@@ -116,7 +116,7 @@ namespace UnityEngine
     /// <summary>Holds its parameters; there are no clips to play, so events are fired with FireEvent.</summary>
     public partial class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> _parameters = new();
+        private readonly Dictionary<int, bool> _parameters = new();
 
         public bool applyRootMotion { get; set; }
 
@@ -132,15 +132,8 @@ namespace UnityEngine
             return (int)~crc;
         }
 
-        public bool GetBool(int id) => GetFloat(id) != 0f;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public void SetBool(int id, bool value) => SetFloat(id, value ? 1f : 0f);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public float GetFloat(int id) => _parameters.TryGetValue(id, out float value) ? value : 0f;
-        public void SetFloat(int id, float value) => _parameters[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetTrigger(int id) => SetBool(id, true);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public bool GetBool(int id) => _parameters.TryGetValue(id, out bool value) && value;
+        public void SetBool(int id, bool value) => _parameters[id] = value;
 
         /// <summary>Back to the default state: every parameter at its default.</summary>
         public void Rebind() => _parameters.Clear();

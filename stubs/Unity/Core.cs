@@ -201,7 +201,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
         internal override bool IsEnabledForMessages => _enabled;
     }
 
@@ -212,11 +211,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.Stopped = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var routine in Engine.Coroutines.Where(c => c.Owner == this)) routine.Stopped = true;
         }
     }
 
@@ -236,8 +230,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count(c => !c.Destroyed);
-        public Transform GetChild(int index) => Children.Where(c => !c.Destroyed).ElementAt(index);
 
         public Vector3 position
         {
@@ -279,7 +271,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 InverseTransformPoint(Vector3 point) => Vector3.Scale(Inverse(lossyScale), Quaternion.Inverse(rotation) * (point - position));
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         private static Vector3 Inverse(Vector3 scale) => new(1f / scale.x, 1f / scale.y, 1f / scale.z);
@@ -714,7 +705,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private readonly List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void Invoke() => _listeners.ToList().ForEach(l => l());
     }
 }

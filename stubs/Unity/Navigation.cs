@@ -87,7 +87,6 @@ namespace UnityEngine.AI
     {
         private Vector3 _position;
         private bool _placed;
-        private Vector3 _destination;
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
@@ -105,9 +104,6 @@ namespace UnityEngine.AI
         public int avoidancePriority { get; set; } = 50;
         public bool autoTraverseOffMeshLink { get; set; } = true;
         public bool autoRepath { get; set; } = true;
-        public bool isStopped { get; set; }
-        public bool hasPath { get; private set; }
-        public Vector3 velocity { get; private set; }
 
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && _placed;
 
@@ -119,24 +115,6 @@ namespace UnityEngine.AI
             {
                 if (_placed) _position = NavMesh.OnFloor(value);
                 else Place(value);
-            }
-        }
-
-        public Vector3 destination
-        {
-            get => hasPath ? _destination : _position;
-            set => SetDestination(value);
-        }
-
-        public float remainingDistance => hasPath ? Vector3.Distance(_position, _destination) : 0f;
-
-        public NavMeshPath path
-        {
-            get
-            {
-                var current = new NavMeshPath();
-                if (hasPath) current.Set(_position, _destination);
-                return current;
             }
         }
 
@@ -156,45 +134,9 @@ namespace UnityEngine.AI
 
         public bool Warp(Vector3 newPosition)
         {
-            ResetPath();
             if (!Place(newPosition)) return false;
             transform.position = _position + Vector3.up * baseOffset;
             return true;
-        }
-
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh) return false;
-            _destination = NavMesh.OnFloor(target);
-            hasPath = true;
-            return true;
-        }
-
-        public void ResetPath()
-        {
-            hasPath = false;
-            velocity = Vector3.zero;
-        }
-
-        /// <summary>Walks toward the destination, up to its stopping distance; the path ends on reaching it.</summary>
-        private void Update()
-        {
-            if (!isOnNavMesh || !hasPath || isStopped || Time.deltaTime <= 0f)
-            {
-                velocity = Vector3.zero;
-                return;
-            }
-
-            float step = Mathf.Min(speed * Time.deltaTime, remainingDistance - stoppingDistance);
-            Vector3 next = Vector3.MoveTowards(_position, _destination, Mathf.Max(step, 0f));
-            velocity = (next - _position) / Time.deltaTime;
-            _position = next;
-            if (remainingDistance < 1e-4f) hasPath = false;
-
-            if (updatePosition) transform.position = _position + Vector3.up * baseOffset;
-            if (updateRotation && velocity.sqrMagnitude > 0f)
-                transform.rotation = Quaternion.RotateTowards(transform.rotation,
-                    Quaternion.LookRotation(velocity), angularSpeed * Time.deltaTime);
         }
     }
 }
