@@ -116,7 +116,8 @@ internal static class Program
         benAvatar.playerHealth.Hurt(1000, false, -1);
         if (client) Master(second, EnemyWhispral.State.Despawn, benAvatar);
         Run(2f);
-        Host($"Ben's head awareness timer, counted down by the game each frame: {typeof(PlayerDeathHead).GetField("seenCooldownTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(benAvatar.playerDeathHead):F2}");
+        var awareness = typeof(PlayerDeathHead).GetField("seenCooldownTimer", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Host($"Ben's head awareness timer, which the game counts down each frame, held at {awareness.GetValue(benAvatar.playerDeathHead):F2} after 2 s");
 
         // Cleo's Hallucination is sent where no path leads; then Cleo leaves the room in the middle of the Haunting
         Object.FindObjectsOfType<Hallucination>().Single(h => h.ImitatedPlayer == cleoAvatar).DebugWalkTo(new Vector3(0f, 50f, 0f));
