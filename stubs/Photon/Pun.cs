@@ -52,8 +52,7 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient
+        Others
     }
 
     /// <summary>Marks a method that an RPC may call.</summary>
@@ -149,10 +148,9 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            bool local = target == RpcTarget.All || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient;
-            if (local)
+            if (target == RpcTarget.All)
                 ReceiveRpc(PhotonNetwork.LocalPlayer, methodName, parameters);
-            if (target == RpcTarget.Others || target == RpcTarget.MasterClient && !local)
+            else
                 PhotonNetwork.StandInOutbox.Add(new StandInRpc(this, methodName, target, parameters));
         }
 
