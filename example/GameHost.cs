@@ -1,6 +1,7 @@
 // The game's part of the host, on the stand-ins in stubs/: the scene of a level, the players' avatars and the
 // Whispral, built as the game and its engine would build them from their prefabs (prefabs are not written
 // here). Used by the example and by the job tests.
+using System;
 using System.Reflection;
 using NorveLin.Enemies.Whispral;
 using Photon.Pun;
@@ -34,6 +35,8 @@ public static class GameHost
         nameplate.SetActive(false);
         nameplate.AddComponent<WorldSpaceUIPlayerName>().text = nameplate.AddComponent<TMPro.TextMeshProUGUI>();
         WorldSpaceUIParent.instance.playerNamePrefab = nameplate;
+        MetaManager.instance.colors.AddRange(new[] { new Color(0.9f, 0.2f, 0.2f), new Color(0.2f, 0.7f, 0.3f),
+            new Color(0.2f, 0.4f, 0.9f), new Color(0.9f, 0.8f, 0.2f) });
         for (int x = -15; x <= 15; x += 5)
             for (int z = -15; z <= 15; z += 5)
                 new GameObject($"Level Point {x},{z}").AddComponent<LevelPoint>().transform.position = new Vector3(x, 0f, z);
@@ -46,17 +49,19 @@ public static class GameHost
         var prefab = HallucinationPrefabLoader.Prefab.transform;
         if (!prefab.Find("MyDroid/Enable/Cube")) Child(prefab, "MyDroid/Enable/Cube").gameObject.AddComponent<Animator>();
         Child(prefab, "Controller");
+        Child(prefab, "Rigidbody");
     }
 
-    /// <summary>A player's avatar as the game builds it: the avatar under its player object, its visuals with a rig,
-    /// flashlight, voice and map tool; then announced to every client by AddToStatsManagerRPC.</summary>
+    /// <summary>A player's avatar as the game builds it: the avatar under a Root beside the map tool, both under the
+    /// player's top object; its visuals with a rig (bones, hand anchors, eyes, eyelids, a cosmetic piece and a colored
+    /// material), another part, a flashlight and a voice; then announced to every client by AddToStatsManagerRPC.</summary>
     public static PlayerAvatar Avatar(Player player, Vector3 position)
     {
-        var root = new GameObject($"Player {player.NickName}");
-        root.transform.position = position;
+        var top = new GameObject($"Player {player.NickName}");
+        top.transform.position = position;
         var body = new GameObject("PlayerAvatar");
         body.SetActive(false);
-        body.transform.SetParent(root.transform, false);
+        body.transform.SetParent(Child(top.transform, "Root"), false);
         var view = View(body, player);
         var avatar = body.AddComponent<PlayerAvatar>();
         avatar.playerName = player.NickName;
@@ -64,13 +69,17 @@ public static class GameHost
         avatar.playerHealth = body.AddComponent<PlayerHealth>();
         avatar.playerHealth.playerAvatar = avatar;
         avatar.playerCosmetics = body.AddComponent<PlayerCosmetics>();
+        avatar.playerCosmetics.colorsEquipped = new int[7];
+        Array.Fill(avatar.playerCosmetics.colorsEquipped, player.ActorNumber % MetaManager.instance.colors.Count);
 
         var visuals = Child(body.transform, "Visuals").gameObject.AddComponent<PlayerAvatarVisuals>();
         avatar.playerAvatarVisuals = visuals;
         visuals.playerAvatar = avatar;
-        visuals.meshParent = Child(visuals.transform, "Mesh").gameObject;
-        visuals.meshParent.AddComponent<MeshRenderer>();
+        var other = Child(visuals.transform, "Mesh").gameObject;
+        other.AddComponent<MeshRenderer>();
+        other.AddComponent<Light>();
         var rig = Child(visuals.transform, "[RIG]");
+        visuals.meshParent = rig.gameObject;
         visuals.leanTransform = Child(rig, "ANIM BODY BOT");
         visuals.tiltTransform = Child(rig, "ANIM BODY BOT/ANIM BODY TOP");
         visuals.legTwistTransform = Child(rig, "ANIM BOT");
@@ -79,8 +88,33 @@ public static class GameHost
         visuals.headSideTransform = Child(chest, "ANIM HEAD BOT");
         visuals.headLookAtTransform = Child(chest, "ANIM HEAD BOT/code_head_top");
         visuals.headLookAtTransform.localPosition = Vector3.up * 0.4f;
-        Child(rig, "ANIM BODY BOT/Mesh Body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        var mesh = Child(rig, "ANIM BODY BOT/Mesh Body").gameObject;
+        mesh.AddComponent<SkinnedMeshRenderer>();
+        var material = mesh.AddComponent<PlayerMaterial>();
+        material.material = new Material { name = "Player Body" };
+        material.cosmeticType = SemiFunc.CosmeticType.BodyTop;
+        var rightArm = visuals.gameObject.AddComponent<PlayerAvatarRightArm>();
+        rightArm.rightArmTransform = Child(chest, "ANIM ARM R");
+        rightArm.mapPose = new Vector3(-60f, 0f, 0f);
+        rightArm.poseSpeed = 4f;
+        Child(rightArm.rightArmTransform, "Map Tool Target Client");
+        var leftArm = visuals.gameObject.AddComponent<PlayerAvatarLeftArm>();
+        leftArm.leftArmTransform = Child(chest, "ANIM ARM L");
+        leftArm.flashlightPose = new Vector3(-30f, 0f, 0f);
+        leftArm.poseSpeed = 4f;
+        Child(leftArm.leftArmTransform, "Flashlight Target Client");
         visuals.playerEyes = visuals.gameObject.AddComponent<PlayerEyes>();
+        visuals.playerEyes.eyeLeft = Child(visuals.headLookAtTransform, "eye_left");
+        visuals.playerEyes.eyeRight = Child(visuals.headLookAtTransform, "eye_right");
+        visuals.playerEyes.targetIdle = Child(visuals.headLookAtTransform, "eye_target_idle");
+        visuals.playerEyes.targetIdle.localPosition = Vector3.forward * 2f;
+        foreach (var side in new[] { "EYELIDS LEFT", "EYELIDS RIGHT" })
+        {
+            Child(visuals.headLookAtTransform, $"{side}/eyelids_scale/eyelid_upper_rotation/eyelid_upper");
+            Child(visuals.headLookAtTransform, $"{side}/eyelids_scale/eyelid_lower");
+        }
+        var cosmetic = Child(visuals.headLookAtTransform, "Cosmetic Hat").gameObject.AddComponent<Cosmetic>();
+        Child(cosmetic.transform, "Springs").gameObject.AddComponent<CosmeticSprings>();
 
         var flashlight = Child(body.transform, "Flashlight").gameObject.AddComponent<FlashlightController>();
         flashlight.mesh = flashlight.gameObject.AddComponent<MeshRenderer>();
@@ -94,9 +128,11 @@ public static class GameHost
         voice.AddComponent<AudioSource>();
         avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
 
-        var mapTool = Child(root.transform, "Map Tool").gameObject.AddComponent<MapToolController>();
+        var mapTool = Child(top.transform, "Map Tool/Controller").gameObject.AddComponent<MapToolController>();
         mapTool.PlayerAvatar = avatar;
         mapTool.VisualTransform = Child(mapTool.transform, "Visuals");
+        mapTool.VisualTransform.gameObject.AddComponent<MeshRenderer>();
+        Child(mapTool.VisualTransform, "Player Look Target");
         avatar.mapToolController = mapTool;
 
         body.SetActive(true);

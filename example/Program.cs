@@ -102,6 +102,9 @@ internal static class Program
         Host("the debug panel asks each Hallucination to change its mind on its next trip");
         foreach (var hallucination in Object.FindObjectsOfType<Hallucination>()) hallucination.DebugChangeMindNow();
         Run(20f);
+        Host("the debug panel asks for a Mimic outside a Lunge");
+        Imitations.Local.PickMimicSpeaker()?.PlayMimic(voiceFilter: true);
+        Run(3f);
         Host("Ben takes a step and his flashlight clicks, as the game plays them");
         benAvatar.Footstep(Materials.SoundType.Medium);
         new Sound { Sounds = new[] { Click } }.Play(benAvatar.flashlightController.transform);
@@ -123,7 +126,7 @@ internal static class Program
         Object.FindObjectsOfType<Hallucination>().Single(h => h.ImitatedPlayer == cleoAvatar).DebugWalkTo(new Vector3(0f, 50f, 0f));
         Run(1f);
         PhotonNetwork.StandInRemovePlayer(cleo);
-        Object.Destroy(cleoAvatar.transform.parent.gameObject);
+        Object.Destroy(cleoAvatar.transform.root.gameObject);
         Run(2f);
         Host($"Hallucinations left: {string.Join(", ", Object.FindObjectsOfType<Hallucination>().Select(h => h.name))}");
 

@@ -28,6 +28,11 @@ public class HallucinationJobs : JobTest
         var body = cube.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<SkinnedMeshRenderer>();
         Assert.NotSame(ben.playerAvatarVisuals.transform.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<SkinnedMeshRenderer>(), body);
         Assert.NotNull(cube.GetComponent<HallucinationVisualsRelay>());
+        Assert.NotNull(cube.Find("[RIG]/ANIM BODY BOT/ANIM BODY TOP/code_body_top_up/ANIM ARM L/Flashlight Target Client/Flashlight"));
+        Assert.NotNull(cube.Find("[RIG]/ANIM BODY BOT/ANIM BODY TOP/code_body_top_up/ANIM ARM R/Map Tool Target Client/Map Tool"));
+        var material = body.GetComponent<PlayerMaterial>();
+        Assert.NotSame(ben.playerAvatarVisuals.transform.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<PlayerMaterial>().material, material.material);
+        Assert.Equal(MetaManager.instance.colors[ben.playerCosmetics.colorsEquipped[(int)material.cosmeticType]], material.color);
         Host.Run(0.1f);
 
         int before = Host.FootstepsPlaying();

@@ -36,6 +36,9 @@ public class HauntingJobs : JobTest
         Assert.False(Shown(ben));
         Assert.False(Shown(cleo));
         Assert.True(Shown(ana));
+        var other = ben.playerAvatarVisuals.transform.Find("Mesh"); // the part beyond the rig, flashlight and map tool
+        Assert.True(other.GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.Equal(0, other.GetComponent<Light>().cullingMask);
         Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying && s.clip.name.StartsWith("Whisper"));
         Assert.Equal(0, FootstepsHeard(ben));
         var click = AudioClip.Create("Click", 4800, 1, 48000, false);
@@ -46,8 +49,26 @@ public class HauntingJobs : JobTest
         Host.Run(0.1f);
         Assert.True(Shown(ben));
         Assert.True(Shown(cleo));
+        Assert.False(other.GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.Equal(-1, other.GetComponent<Light>().cullingMask);
         Assert.False(bens);
         Assert.Equal(1, FootstepsHeard(ben));
+    }
+
+    [Fact]
+    public void AMimicIsPickedOnlyFromAHallucinationWhosePlayerHasAVoiceSampleAndThatIsNotStalking()
+    {
+        var (ana, ben, cleo, _) = HauntedAna();
+        var imitations = ana.GetComponent<Imitations>();
+        Assert.Null(imitations.PickMimicSpeaker());
+
+        NorveLin.NorveLin.VoiceBanks.Save(ben.VoiceBankKey(), new VoiceSample(new float[48000], 48000));
+        for (int i = 0; i < 8; i++) Assert.Same(Host.HallucinationOf(ben), imitations.PickMimicSpeaker());
+
+        NorveLin.NorveLin.VoiceBanks.Save(cleo.VoiceBankKey(), new VoiceSample(new float[48000], 48000));
+        Host.HallucinationOf(ben).DebugStartStalking();
+        Host.Run(0.1f);
+        for (int i = 0; i < 8; i++) Assert.Same(Host.HallucinationOf(cleo), imitations.PickMimicSpeaker());
     }
 
     [Fact]
@@ -104,7 +125,7 @@ public class HauntingJobs : JobTest
         Assert.True(parent.SpawnedTimer > 19f);
 
         PhotonNetwork.StandInRemovePlayer(Host.Ben);
-        Object.Destroy(ben.transform.parent.gameObject);
+        Object.Destroy(ben.transform.root.gameObject);
         Assert.True(Host.RunUntil(() => whispral.CurrentState == EnemyWhispral.State.Despawn, 1f));
     }
 
