@@ -26,12 +26,13 @@ public class HallucinationJobs : JobTest
         var (_, ben, _) = Host.Team();
         var cube = HallucinationVisualsClone.FindCube(Hallucination.Create(ben, new Vector3(0f, 0f, -10f)).transform);
         var body = cube.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<SkinnedMeshRenderer>();
-        Assert.NotSame(ben.playerAvatarVisuals.transform.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<SkinnedMeshRenderer>(), body);
+        var source = ben.playerAvatarVisuals.transform.Find("[RIG]/ANIM BODY BOT/Mesh Body");
+        Assert.NotSame(source.GetComponent<SkinnedMeshRenderer>(), body);
         Assert.NotNull(cube.GetComponent<HallucinationVisualsRelay>());
         Assert.NotNull(cube.Find("[RIG]/ANIM BODY BOT/ANIM BODY TOP/code_body_top_up/ANIM ARM L/Flashlight Target Client/Flashlight"));
         Assert.NotNull(cube.Find("[RIG]/ANIM BODY BOT/ANIM BODY TOP/code_body_top_up/ANIM ARM R/Map Tool Target Client/Map Tool"));
         var material = body.GetComponent<PlayerMaterial>();
-        Assert.NotSame(ben.playerAvatarVisuals.transform.Find("[RIG]/ANIM BODY BOT/Mesh Body").GetComponent<PlayerMaterial>().material, material.material);
+        Assert.NotSame(source.GetComponent<PlayerMaterial>().material, material.material);
         Assert.Equal(MetaManager.instance.colors[ben.playerCosmetics.colorsEquipped[(int)material.cosmeticType]], material.color);
         Host.Run(0.1f);
 
