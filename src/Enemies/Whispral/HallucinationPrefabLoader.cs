@@ -34,6 +34,8 @@ public static class HallucinationPrefabLoader
     {
         if (LoadCompleted || IsLoading)
         {
+            while (IsLoading)
+                yield return null;
             onComplete?.Invoke(IsAvailable);
             yield break;
         }

@@ -207,7 +207,7 @@ internal static class HallucinationVisualsClone {
 
         Strip(
             flashlight.GetComponentsInChildren<Component>(true),
-            comp => comp is Transform || comp is MeshFilter || comp is MeshRenderer || comp is Light);
+            comp => comp is Transform || comp is MeshFilter || comp is MeshRenderer || comp is Light || comp == halo);
 
         if (mesh != null) {
             mesh.enabled = true;
