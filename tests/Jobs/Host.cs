@@ -120,8 +120,6 @@ internal static class Host
     public static int FootstepsPlaying() =>
         Object.FindObjectsOfType<AudioSource>().Count(s => s.clip == GameHost.FootstepClip && s.isPlaying && !s.mute);
 
-    public static PlayerAvatar Avatar(Player player, Vector3 position) => GameHost.Avatar(player, position);
-
     /// <summary>A Whispral spawned beside the player, run until it has jumped onto them.</summary>
     public static EnemyWhispral Haunt(PlayerAvatar victim)
     {
