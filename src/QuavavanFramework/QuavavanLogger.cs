@@ -34,14 +34,9 @@ namespace NorveLin.QuavavanFramework
 
         public void Debug(string message) => _source.LogDebug(message);
 
-        /// <summary>A line built piece by piece, formatted the same on every machine.</summary>
-        public void Debug(ref InvariantLogMessage message) => _source.LogDebug(message.ToString());
-
         public void Info(string message) => _source.LogInfo(message);
 
         public void Warning(string message) => _source.LogWarning(message);
-
-        public void Warning(ref InvariantLogMessage message) => _source.LogWarning(message.ToString());
 
         public void Error(string message) => _source.LogError(message);
     }

@@ -5,6 +5,7 @@ using UnityEngine.Animations;
 using UnityEngine.Rendering;
 using NorveLin.QuavavanFramework;
 using Object = UnityEngine.Object;
+using static System.FormattableString;
 
 namespace NorveLin.Enemies.Whispral.Visuals;
 
@@ -109,21 +110,13 @@ internal static class HallucinationVisualsClone {
 
         var avatarVisuals = imitatedPlayer.playerAvatarVisuals;
         if (avatarVisuals == null) {
-            var msg = new InvariantLogMessage(55, 1);
-            msg.AppendLiteral("TryCloneRig: imitatedPlayer ");
-            msg.AppendFormatted(imitatedPlayer.playerName);
-            msg.AppendLiteral(" has no playerAvatarVisuals");
-            LOG.Warning(ref msg);
+            LOG.Warning(Invariant($"TryCloneRig: imitatedPlayer {imitatedPlayer.playerName} has no playerAvatarVisuals"));
             return false;
         }
 
         var sourceRig = avatarVisuals.transform.Find(RigName);
         if (sourceRig == null) {
-            var msg = new InvariantLogMessage(62, 1);
-            msg.AppendLiteral("TryCloneRig: source [RIG] not found under ");
-            msg.AppendFormatted(imitatedPlayer.playerName);
-            msg.AppendLiteral(".playerAvatarVisuals");
-            LOG.Warning(ref msg);
+            LOG.Warning(Invariant($"TryCloneRig: source [RIG] not found under {imitatedPlayer.playerName}.playerAvatarVisuals"));
             return false;
         }
 
@@ -143,29 +136,10 @@ internal static class HallucinationVisualsClone {
         cloneRig = rig;
 
         var renderers = cloneRig.GetComponentsInChildren<Renderer>(true).Length;
-        var msg2 = new InvariantLogMessage(102, 8);
-        msg2.AppendLiteral("Cloned [RIG] from ");
-        msg2.AppendFormatted(imitatedPlayer.playerName);
-        msg2.AppendLiteral(": cubePos=");
-        msg2.AppendFormatted(cube.position);
-        msg2.AppendLiteral(", ");
-        msg2.AppendLiteral("rigLocalPos=");
-        msg2.AppendFormatted(cloneRig.transform.localPosition);
-        msg2.AppendLiteral(", ");
-        msg2.AppendLiteral("cubeLossy=");
-        msg2.AppendFormatted(cube.lossyScale);
-        msg2.AppendLiteral(", ");
-        msg2.AppendLiteral("rigLossy=");
-        msg2.AppendFormatted(cloneRig.transform.lossyScale);
-        msg2.AppendLiteral(", ");
-        msg2.AppendLiteral("renderers=");
-        msg2.AppendFormatted(renderers);
-        msg2.AppendLiteral(", lowPassAudio=");
-        msg2.AppendFormatted(CountLowPassAudio(cloneRig));
-        msg2.AppendLiteral(", ");
-        msg2.AppendLiteral("isLocal=");
-        msg2.AppendFormatted(imitatedPlayer.isLocal);
-        LOG.Debug(ref msg2);
+        LOG.Debug(Invariant($"Cloned [RIG] from {imitatedPlayer.playerName}: cubePos={cube.position}, ")
+            + Invariant($"rigLocalPos={cloneRig.transform.localPosition}, cubeLossy={cube.lossyScale}, ")
+            + Invariant($"rigLossy={cloneRig.transform.lossyScale}, renderers={renderers}, ")
+            + Invariant($"lowPassAudio={CountLowPassAudio(cloneRig)}, isLocal={imitatedPlayer.isLocal}"));
         return true;
     }
 
@@ -180,10 +154,7 @@ internal static class HallucinationVisualsClone {
         }
 
         if (source == null) {
-            var msg = new InvariantLogMessage(47, 1);
-            msg.AppendLiteral("TryCloneFlashlight: no FlashlightController on ");
-            msg.AppendFormatted(imitatedPlayer.playerName);
-            LOG.Warning(ref msg);
+            LOG.Warning(Invariant($"TryCloneFlashlight: no FlashlightController on {imitatedPlayer.playerName}"));
             return false;
         }
 
@@ -240,14 +211,8 @@ internal static class HallucinationVisualsClone {
 
         flashlight.SetActive(true);
 
-        var msg2 = new InvariantLogMessage(39, 2);
-        msg2.AppendLiteral("Flashlight cloned under '");
-        msg2.AppendFormatted(FlashlightAnchorName);
-        msg2.AppendLiteral("' ");
-        msg2.AppendLiteral("(renderers=");
-        msg2.AppendFormatted(flashlight.GetComponentsInChildren<Renderer>(true).Length);
-        msg2.AppendLiteral(")");
-        LOG.Debug(ref msg2);
+        LOG.Debug(Invariant(
+            $"Flashlight cloned under '{FlashlightAnchorName}' (renderers={flashlight.GetComponentsInChildren<Renderer>(true).Length})"));
         return true;
     }
 
@@ -325,21 +290,8 @@ internal static class HallucinationVisualsClone {
         }
 
         var renderers = mapTool.GetComponentsInChildren<Renderer>(true).Length;
-        var msg = new InvariantLogMessage(78, 5);
-        msg.AppendLiteral("MapTool cloned under '");
-        msg.AppendFormatted(MapToolAnchorName);
-        msg.AppendLiteral("' ");
-        msg.AppendLiteral("(renderers=");
-        msg.AppendFormatted(renderers);
-        msg.AppendLiteral(", lowPassAudio=");
-        msg.AppendFormatted(CountLowPassAudio(mapTool));
-        msg.AppendLiteral(", ");
-        msg.AppendLiteral("visualsFound=");
-        msg.AppendFormatted(visuals != null);
-        msg.AppendLiteral(", hideFound=");
-        msg.AppendFormatted(hide != null);
-        msg.AppendLiteral(")");
-        LOG.Debug(ref msg);
+        LOG.Debug(Invariant($"MapTool cloned under '{MapToolAnchorName}' (renderers={renderers}, ")
+            + Invariant($"lowPassAudio={CountLowPassAudio(mapTool)}, visualsFound={visuals != null}, hideFound={hide != null})"));
 
         mapTool.SetActive(false);
         clonedMapTool = mapTool;
