@@ -8,6 +8,7 @@
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
+using NorveLin.Enemies.Whispral;
 
 namespace NorveLin.Patchs
 {
@@ -22,14 +23,14 @@ namespace NorveLin.Patchs
         [HarmonyPatch(typeof(PlayerAvatar), "Awake")]
         static bool Awake_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "Awake");
+            return !HallucinationBody.BlocksCall(__instance, "Awake");
         }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayerAvatar), "Start")]
         static bool Start_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "Start");
+            return !HallucinationBody.BlocksCall(__instance, "Start");
         }
 
         /// <summary>
@@ -40,7 +41,7 @@ namespace NorveLin.Patchs
         [HarmonyPatch(typeof(PlayerAvatar), "OnDestroy")]
         static bool OnDestroy_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "OnDestroy");
+            return !HallucinationBody.BlocksCall(__instance, "OnDestroy");
         }
 
         /// <summary>
@@ -51,35 +52,35 @@ namespace NorveLin.Patchs
         [HarmonyPatch(typeof(PlayerAvatar), "Footstep")]
         static bool Footstep_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "Footstep");
+            return !HallucinationBody.BlocksCall(__instance, "Footstep");
         }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayerAvatar), "StandToCrouch")]
         static bool StandToCrouch_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "StandToCrouch");
+            return !HallucinationBody.BlocksCall(__instance, "StandToCrouch");
         }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayerAvatar), "CrouchToStand")]
         static bool CrouchToStand_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "CrouchToStand");
+            return !HallucinationBody.BlocksCall(__instance, "CrouchToStand");
         }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayerAvatar), "CrouchToCrawl")]
         static bool CrouchToCrawl_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "CrouchToCrawl");
+            return !HallucinationBody.BlocksCall(__instance, "CrouchToCrawl");
         }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(PlayerAvatar), "CrawlToCrouch")]
         static bool CrawlToCrouch_Prefix(PlayerAvatar __instance)
         {
-            return !global::NorveLin.Enemies.Whispral.HallucinationBody.BlocksCall(__instance, "CrawlToCrouch");
+            return !HallucinationBody.BlocksCall(__instance, "CrawlToCrouch");
         }
     }
 }

@@ -5,7 +5,7 @@
  */
 using BepInEx;
 using BepInEx.Configuration;
-using global::UnityEngine.SceneManagement;
+using UnityEngine.SceneManagement;
 using HarmonyLib;
 using Photon.Voice;
 using UnityEngine;

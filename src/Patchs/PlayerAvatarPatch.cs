@@ -8,6 +8,7 @@ using HarmonyLib;
 using Photon.Pun;
 using Photon.Voice;
 using UnityEngine.EventSystems;
+using NorveLin.Enemies.Whispral;
 using NorveLin.QuavavanFramework;
 using Object = UnityEngine.Object;
 
@@ -36,7 +37,7 @@ namespace NorveLin.Patchs
 
             // Local and remote avatars alike receive the component; only the log above depends on
             // ownership.
-            __instance.gameObject.AddComponent<global::NorveLin.Enemies.Whispral.VoiceSampleSharing>();
+            __instance.gameObject.AddComponent<VoiceSampleSharing>();
             LOG.Debug($"Voice Sample sharing added to PlayerAvatar: {__instance.name}");
 
         }

@@ -35,12 +35,12 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
 
     /// <summary>The right arm bone of the cloned rig, with its pose at rest and the one with the map.</summary>
     private ArmPose? _rightArm;
-    private UnityEngine.Vector3 _basePose;
-    private UnityEngine.Vector3 _mapPose;
+    private Vector3 _basePose;
+    private Vector3 _mapPose;
 
     /// <summary>The left arm bone of the cloned rig, with its flashlight pose.</summary>
     private ArmPose? _leftArm;
-    private UnityEngine.Vector3 _flashlightPose;
+    private Vector3 _flashlightPose;
 
     /// <summary>The cloned eyes, each following its bone; null when the source has none.</summary>
     private Eye? _eyeLeft;
@@ -199,12 +199,12 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
         private readonly AnimationCurve _curve;
         private readonly float _speed;
 
-        private UnityEngine.Vector3 _current;
-        private UnityEngine.Vector3 _from;
-        private UnityEngine.Vector3 _to;
+        private Vector3 _current;
+        private Vector3 _from;
+        private Vector3 _to;
         private float _lerp = 1f;
 
-        public ArmPose(Transform bone, UnityEngine.Vector3 start, AnimationCurve curve, float speed)
+        public ArmPose(Transform bone, Vector3 start, AnimationCurve curve, float speed)
         {
             _bone = bone;
             _curve = curve;
@@ -212,7 +212,7 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
             _current = _from = _to = start;
         }
 
-        public void Update(UnityEngine.Vector3 target)
+        public void Update(Vector3 target)
         {
             if (target != _to)
             {
@@ -225,7 +225,7 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
             {
                 _lerp += _speed * Time.deltaTime;
                 var eased = _curve != null ? _curve.Evaluate(_lerp) : Mathf.Clamp01(_lerp);
-                _current = UnityEngine.Vector3.LerpUnclamped(_from, _to, eased);
+                _current = Vector3.LerpUnclamped(_from, _to, eased);
             }
             else
             {
@@ -243,7 +243,7 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
     {
         private readonly Transform _bone;
         private readonly Transform _idleTarget;
-        private readonly UnityEngine.Quaternion _rest;
+        private readonly Quaternion _rest;
 
         public Eye(Transform bone, Transform idleTarget)
         {
@@ -252,15 +252,15 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
             _rest = bone.localRotation;
         }
 
-        public void LookAt(UnityEngine.Vector3 target)
+        public void LookAt(Vector3 target)
         {
-            UnityEngine.Vector3 direction = target - _bone.position;
+            Vector3 direction = target - _bone.position;
 
             if (direction.sqrMagnitude < 0.0001f)
                 return;
 
-            _bone.rotation = UnityEngine.Quaternion.LookRotation(SemiFunc.ClampDirection(direction, _idleTarget.forward, EyeClampCone));
-            UnityEngine.Vector3 euler = _bone.localEulerAngles;
+            _bone.rotation = Quaternion.LookRotation(SemiFunc.ClampDirection(direction, _idleTarget.forward, EyeClampCone));
+            Vector3 euler = _bone.localEulerAngles;
 
             if (euler.y > EyeClampYaw && euler.y < 180f)
                 euler.y = EyeClampYaw;
@@ -275,16 +275,16 @@ internal sealed class HallucinationBodyPose : MonoBehaviour
 
         public void EaseToRest()
         {
-            _bone.localRotation = UnityEngine.Quaternion.Slerp(_bone.localRotation, _rest, EyeReturnSpeed * Time.deltaTime);
+            _bone.localRotation = Quaternion.Slerp(_bone.localRotation, _rest, EyeReturnSpeed * Time.deltaTime);
         }
 
         /// <summary>Its angles and how far from rest, for the diagnostics.</summary>
         public override string ToString()
         {
-            UnityEngine.Vector3 angles = _bone.localEulerAngles;
+            Vector3 angles = _bone.localEulerAngles;
 
             return $"(x {Mathf.DeltaAngle(0f, angles.x):F0}°, y {Mathf.DeltaAngle(0f, angles.y):F0}°) "
-                + $"{UnityEngine.Quaternion.Angle(_bone.localRotation, _rest):F0}° from rest";
+                + $"{Quaternion.Angle(_bone.localRotation, _rest):F0}° from rest";
         }
     }
 }

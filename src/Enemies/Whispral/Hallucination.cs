@@ -1111,7 +1111,7 @@ namespace NorveLin.Enemies.Whispral
 
                 _mindChange = MindChange.Stopping;
                 Machine.Owner.Movement.Stop();
-                Machine.Owner.BodyPose.Move(global::NorveLin.Enemies.Whispral.Gait.Still);
+                Machine.Owner.BodyPose.Move(Gait.Still);
                 return true;
             }
 

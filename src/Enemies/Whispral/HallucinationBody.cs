@@ -81,25 +81,25 @@ internal sealed class HallucinationBody
 
         var players = GameDirector.instance.PlayerList;
         int before = players.Count;
-        _fake = CreateFake(((Component) hallucination).transform, hallucination.ImitatedPlayer,
+        _fake = CreateFake(hallucination.transform, hallucination.ImitatedPlayer,
             source, out _fakeEyes);
         Fakes[_fake] = this;
         _glancePoint = new GameObject("Glance Point").transform;
-        _glancePoint.SetParent(((Component) hallucination).transform, false);
+        _glancePoint.SetParent(hallucination.transform, false);
 
-        _visuals = ((Component) cube).gameObject.AddComponent<PlayerAvatarVisuals>();
+        _visuals = cube.gameObject.AddComponent<PlayerAvatarVisuals>();
         JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(source), _visuals);
-        List<string> cleared = RepointIntoClone(_visuals, ((Component) source).transform, cube);
+        List<string> cleared = RepointIntoClone(_visuals, source.transform, cube);
         _visuals.isMenuAvatar = false;
         _visuals.playerAvatar = _fake;
         _visuals.playerCosmetics = _fake.playerCosmetics;
         _visuals.playerEyes = _fakeEyes;
-        _visuals.playerAvatarRightArm = ((Component) _fake).GetComponent<PlayerAvatarRightArm>();
+        _visuals.playerAvatarRightArm = _fake.GetComponent<PlayerAvatarRightArm>();
         _visuals.animator = animator;
         _fake.playerAvatarVisuals = _visuals;
         _fake.PlayerVisionTarget.VisionTransform = _visuals.headLookAtTransform;
-        ((Behaviour) _visuals).enabled = false;
-        if (((Component) cube).TryGetComponent(out ParentConstraint constraint))
+        _visuals.enabled = false;
+        if (cube.TryGetComponent(out ParentConstraint constraint))
         {
             constraint.constraintActive = false;
         }
@@ -109,12 +109,12 @@ internal sealed class HallucinationBody
 
         PlayerAvatar imitated = hallucination.ImitatedPlayer;
         LOG.Debug($"Body of {hallucination.name}: fake PlayerAvatar "
-            + $"active={((Component) _fake).gameObject.activeSelf}, "
+            + $"active={_fake.gameObject.activeSelf}, "
             + $"isLocal={_fake.isLocal}, IsMine={_fake.photonView.IsMine}; PlayerList "
             + $"{before} -> {players.Count}, fake in it="
             + $"{players.Contains(_fake)}, {imitated.playerName} in it="
             + $"{players.Contains(imitated)}; PlayerAvatarVisuals references outside the Hallucination: "
-            + $"{CountOutside(_visuals, ((Component) hallucination).transform)}, cleared: "
+            + $"{CountOutside(_visuals, hallucination.transform)}, cleared: "
             + $"{string.Join(", ", cleared)}");
     }
 
@@ -222,7 +222,7 @@ internal sealed class HallucinationBody
         eyes = player.AddComponent<PlayerEyes>();
         var arm = player.AddComponent<PlayerAvatarRightArm>();
         arm.mapToolController = avatar.mapToolController;
-        var sourceArm = ((Component) source).GetComponent<PlayerAvatarRightArm>();
+        var sourceArm = source.GetComponent<PlayerAvatarRightArm>();
         arm.grabberPose = sourceArm != null ? sourceArm.grabberPose : Vector3.one * 999f;
         arm.poseNew = sourceArm != null ? sourceArm.basePose : Vector3.zero;
         return avatar;
