@@ -167,7 +167,7 @@ public sealed class HallucinationFace : MonoBehaviour
 
         if (_talkingAudioSource == null && _controllerTransform != null)
         {
-            var mimicTransform = _controllerTransform.Find("Mimic");
+            var mimicTransform = _controllerTransform.Find(Hallucination.MimicEmitterName);
             if (mimicTransform != null)
                 _talkingAudioSource = mimicTransform.GetComponent<AudioSource>();
         }

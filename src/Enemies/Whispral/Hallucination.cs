@@ -143,8 +143,7 @@ namespace NorveLin.Enemies.Whispral
         public Hallucination DebugStartStalking()
         {
             Fsm.NextStateStateId = StateId.StalkApproach;
-            var other = OtherStalker(); // the one already stalking, if there is one
-            return other;
+            return OtherStalker(); // the one already stalking, if there is one
         }
 
         // Debug: the next Idle's 10% stalking roll passes
@@ -1158,10 +1157,6 @@ namespace NorveLin.Enemies.Whispral
                 }
             }
 
-            protected MovementState()
-            {
-            }
-
             private enum MindChange
             {
                 None,
@@ -1446,7 +1441,7 @@ namespace NorveLin.Enemies.Whispral
                 // If stared too long, flee anyway
                 if (TimeElapsed >= MaxStareTime)
                 {
-                    Hallucination.LOG.Debug($"STALK: Stare timeout, fleeing");
+                    Hallucination.LOG.Debug("STALK: Stare timeout, fleeing");
                     Machine.NextStateStateId = StateId.StalkFlee;
                 }
             }
@@ -1591,7 +1586,7 @@ namespace NorveLin.Enemies.Whispral
                     _nearestToFace = Mathf.Min(_nearestToFace, Vector3.Angle(victimCamera.transform.forward, towardsFace));
                 }
 
-                FollowVictim(0.5f);
+                FollowVictim(StalkStareState.DestinationUpdateInterval);
 
                 // The shared count decides the kill
                 if (UpdateLungeCount(distance) != LungeCountdown.Event.Kill) return;
@@ -1638,7 +1633,7 @@ namespace NorveLin.Enemies.Whispral
                 // Check if reached flee destination or timeout
                 if (Machine.Owner.Movement.HasReachedDestination() || TimeElapsed >= MaxFleeTime)
                 {
-                    Hallucination.LOG.Debug($"=== STALK: Flee complete, returning to idle ===");
+                    Hallucination.LOG.Debug("=== STALK: Flee complete, returning to idle ===");
                     Machine.NextStateStateId = StateId.Idle;
                     return;
                 }

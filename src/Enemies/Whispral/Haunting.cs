@@ -24,16 +24,16 @@ public sealed class Haunting : MonoBehaviour
 
     public void Attach(int whispralViewID)
     {
-        var t = _attachments.Attach(whispralViewID);
-        LOG.Debug($"Whispral {whispralViewID} attached to {_victim.playerName}: {t}");
-        Apply(t);
+        var transition = _attachments.Attach(whispralViewID);
+        LOG.Debug($"Whispral {whispralViewID} attached to {_victim.playerName}: {transition}");
+        Apply(transition);
     }
 
     public void Detach(int whispralViewID)
     {
-        var t = _attachments.Detach(whispralViewID);
-        LOG.Debug($"Whispral {whispralViewID} detached from {_victim.playerName}: {t}");
-        Apply(t);
+        var transition = _attachments.Detach(whispralViewID);
+        LOG.Debug($"Whispral {whispralViewID} detached from {_victim.playerName}: {transition}");
+        Apply(transition);
     }
 
     private void Apply(HauntedTransition transition)
@@ -68,14 +68,14 @@ public sealed class Haunting : MonoBehaviour
         LOG.Debug($"{_victim.playerName} is no longer Haunted.");
         if (IsVictimsClient())
         {
-            var im = GetComponent<Imitations>();
-            if (im) im.End();
+            var imitations = GetComponent<Imitations>();
+            if (imitations) imitations.End();
             Whispers.Local.End();
         }
         else
         {
-            var p = GetComponent<DilatedPupils>();
-            if (p) p.Apply(false);
+            var pupils = GetComponent<DilatedPupils>();
+            if (pupils) pupils.Apply(false);
         }
     }
 }
