@@ -1,11 +1,11 @@
 /*
- * Tracks how long a Whispral has been continuously under gaze and derives IsAngry from that time.
+ * Tracks how long a Hallucination has been continuously under gaze and derives IsAngry from that time.
  * Callers feed it through Update once per frame with that frame's delta time.
  */
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// Reports whether a Whispral's eyes are angry, with a short delay before
+    /// Reports whether a Hallucination's eyes are angry, with a short delay before
     /// a new gaze calms them.
     /// </summary>
     internal sealed class AngryEyes
@@ -27,7 +27,7 @@ namespace NorveLin.Enemies.Whispral
         {
             _gazeTime = isUnderGaze ? _gazeTime + deltaTime : 0f;
             // For example, with a gaze held over frames of 0.2 s, _gazeTime reads 0.2 and then
-            // 0.4, and the eyes calm on the second frame unless the Whispral is stalking before
+            // 0.4, and the eyes calm on the second frame unless the Hallucination is stalking before
             // fleeing. Any frame without gaze resets the count and makes the eyes angry again.
             IsAngry = !isUnderGaze || isStalkingBeforeFlee || _gazeTime < CalmDelay;
         }

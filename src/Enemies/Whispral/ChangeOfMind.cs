@@ -1,7 +1,7 @@
 /*
- * Decides when a dialogue is discontinued. After Start, each Update either consumes a queued
+ * Decides when a Trip changes its mind. After Start, each Update either consumes a queued
  * ChangeNow request or, once per accumulated second, draws from the injected roll and triggers
- * below the chance. At most one change fires per dialogue. Further requests stay queued until
+ * below the chance. At most one change fires per Trip. Further requests stay queued until
  * Start rearms, and only the first refused request is reported as capped.
  */
 using System;
@@ -9,13 +9,13 @@ using System;
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// The rare, timed discontinuation of a dialogue: rolled by the host once
-    /// per interval, or asked for by command.
+    /// The rare, timed change of mind of a Trip: rolled by the Hallucination
+    /// once per interval, or asked for from the debug panel.
     /// </summary>
     internal sealed class ChangeOfMind
     {
         /// <summary>
-        /// Chance per roll that the dialogue is discontinued.
+        /// Chance per roll that the Trip changes its mind.
         /// </summary>
         private const float Chance = 0.03f;
 
@@ -27,12 +27,12 @@ namespace NorveLin.Enemies.Whispral
         private readonly System.Func<float> _roll;
         /// <summary>
         /// Counts requests not yet consumed. Start does not clear it, which is how a request made
-        /// after the change carries over to the next dialogue.
+        /// after the change carries over to the next Trip.
         /// </summary>
         private int _changesAsked;
         private bool _changed;
         /// <summary>
-        /// Limits the capped report to once per dialogue, however many requests are waiting.
+        /// Limits the capped report to once per Trip, however many requests are waiting.
         /// </summary>
         private bool _refusalReported;
         private float _sinceRoll;
@@ -44,7 +44,7 @@ namespace NorveLin.Enemies.Whispral
         public ChangeOfMind(System.Func<float> roll) => _roll = roll;
 
         /// <summary>
-        /// Rearm the host's roll for a new dialogue.
+        /// Rearm the roll for a new Trip.
         /// </summary>
         public void Start()
         {
@@ -54,14 +54,14 @@ namespace NorveLin.Enemies.Whispral
         }
 
         /// <summary>
-        /// Ask for a change right now — the admin command's path. It lands on
-        /// the next update, or on the next dialogue if this one already changed.
+        /// Ask for a change right now — the debug panel's path. It lands on
+        /// the next update, or on the next Trip if this one already changed.
         /// </summary>
         public void ChangeNow() => _changesAsked++;
 
         /// <summary>
-        /// One frame of host time. Returns a change when one happens; once the
-        /// dialogue has changed, a pending request is reported once as capped.
+        /// One frame of the Trip. Returns a change when one happens; once the
+        /// Trip has changed, a pending request is reported once as capped.
         /// </summary>
         public Change? Update(float deltaTime)
         {
@@ -77,7 +77,7 @@ namespace NorveLin.Enemies.Whispral
             }
 
             // A queued request takes priority over the timer and consumes one count, so two
-            // ChangeNow calls change this dialogue and the next one.
+            // ChangeNow calls change this Trip and the next one.
             if (_changesAsked > 0)
             {
                 _changesAsked--;
@@ -96,7 +96,7 @@ namespace NorveLin.Enemies.Whispral
             // intervals still rolls only once.
             _sinceRoll -= RollInterval;
             float roll = _roll();
-            // A draw of 0.02 changes the dialogue; a draw of 0.03 or more does not.
+            // A draw of 0.02 changes the Trip; a draw of 0.03 or more does not.
             if (roll >= Chance)
             {
                 return null;
@@ -107,8 +107,8 @@ namespace NorveLin.Enemies.Whispral
         }
 
         /// <summary>
-        /// A news item: <c>Roll</c> is the dice the host drew (null when asked);
-        /// <c>Capped</c> marks a request refused because the dialogue already changed.
+        /// A change of mind: <c>Roll</c> is the draw it came from (null when asked);
+        /// <c>Capped</c> marks a request refused because the Trip already changed.
         /// </summary>
         public readonly struct Change
         {

@@ -1,5 +1,5 @@
 /*
- * Steps the Whispral's lunge countdown through its phases one tick at a time, and returns an event
+ * Steps the Hallucination's lunge countdown through its phases one tick at a time, and returns an event
  * only on the tick a phase changes, so the caller reacts once. Start arms it, Update is then
  * called every tick with the Victim's distance, whether the Victim is hidden and whether the Gaze
  * is on it, and Reset parks it again. Time is counted only while the Victim is in sight, or during
@@ -9,7 +9,7 @@
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// The Whispral's countdown to Lunging at the Victim.
+    /// The Hallucination's countdown to Lunging at the Victim.
     ///
     /// The count, its reach, the delay before the kill and how long sight has to be lost or regained before
     /// the countdown pauses or resumes are all fixed.

@@ -1,5 +1,5 @@
 /*
- * Smooths the Whispral's speed toward a target through two chained exponential blends, so it
+ * Smooths the Hallucination's speed toward a target through two chained exponential blends, so it
  * speeds up and brakes along an S-shaped curve instead of jumping. Update is called each tick with
  * the target speed. Changing the target opens an ease, which Update closes and returns once the
  * speed has come within five percent of the change.
@@ -7,7 +7,7 @@
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// How fast the Whispral can be moving, and how long it takes for its speed to change.
+    /// How fast the Hallucination can be moving, and how long it takes for its speed to change.
     ///
     /// Its speed is blended toward its target twice each tick, so it eases in and out of a change rather
     /// than starting and stopping at once.
@@ -71,7 +71,7 @@ namespace NorveLin.Enemies.Whispral
             return new Ease(_easeFrom, target, _easeTime);
         }
 
-        /// <summary>One change to the Whispral's speed, closed the moment the speed has settled.</summary>
+        /// <summary>One change to the Hallucination's speed, closed the moment the speed has settled.</summary>
         public readonly struct Ease
         {
             /// <summary>The speed the change began at.</summary>

@@ -1,5 +1,5 @@
 /*
- * Holds a path's corners in fixed arrays and turns the Whispral's position each tick into a point
+ * Holds a path's corners in fixed arrays and turns the Hallucination's position each tick into a point
  * to steer at, a lookahead distance ahead along the path. Clear and then Add build a path corner
  * by corner. Steer moves the next-corner index past corners already within lookahead, recomputes
  * the distance left, and intersects the lookahead circle with the current segment. OutsideOfTurn
@@ -10,11 +10,11 @@ using System;
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// The path the Whispral swims down, turned into the point it steers at.
+    /// The path the Hallucination walks down, turned into the point it steers at.
     ///
-    /// Steering at the waypoint it's swimming toward makes very large, obvious turns at every corner.
+    /// Steering at the waypoint it's walking toward makes very large, obvious turns at every corner.
     /// Steering at a point it projects ahead on the segment it's currently on instead gives a smoothly
-    /// steering ghost that never has to stop at a waypoint to turn.
+    /// steering Hallucination that never has to stop at a waypoint to turn.
     ///
     /// Its corners are kept in arrays allocated once, so steering never allocates each tick.
     /// </summary>
@@ -31,7 +31,7 @@ namespace NorveLin.Enemies.Whispral
         /// </summary>
         private int _next;
         /// <summary>
-        /// Set by Add so that corners skipped on the first Steer of a new path, which the Whispral
+        /// Set by Add so that corners skipped on the first Steer of a new path, which the Hallucination
         /// may already stand past, aren't reported as rounded.
         /// </summary>
         private bool _isNew;
@@ -49,7 +49,7 @@ namespace NorveLin.Enemies.Whispral
         /// <summary>The last corner it rounded during the latest call to Steer, if any.</summary>
         public int? RoundedCorner { get; private set; }
 
-        /// <summary>How much of its path it has left to swim, along it from where it stands.</summary>
+        /// <summary>How much of its path it has left to walk, along it from where it stands.</summary>
         public float RemainingDistance { get; private set; }
 
         /// <summary>Drops its path, for a fresh one to be added.</summary>
@@ -70,7 +70,7 @@ namespace NorveLin.Enemies.Whispral
             _x[_count] = x;
             _z[_count] = z;
             // While building, RemainingDistance holds the whole path length; Steer replaces it
-            // with the distance measured from the Whispral.
+            // with the distance measured from the Hallucination.
             if (_count > 0) RemainingDistance += SegmentLength(_count);
             _count++;
             _next = 1;
@@ -133,7 +133,7 @@ namespace NorveLin.Enemies.Whispral
 
         /// <summary>
         /// How far along the current segment the point <c>lookahead</c> from <c>(x, z)</c> is: the second
-        /// root of the line's intersection with a circle around the Whispral, where lookahead is the
+        /// root of the line's intersection with a circle around the Hallucination, where lookahead is the
         /// circle's radius. The first root is behind it on a path it's already between corners of.
         /// </summary>
         private float SegmentFraction(float x, float z, float lookahead)
@@ -147,7 +147,7 @@ namespace NorveLin.Enemies.Whispral
             float dX = _x[from] - x;
             float dZ = _z[from] - z;
 
-            // Points along the segment are from + t·f. Setting their distance from the Whispral to
+            // Points along the segment are from + t·f. Setting their distance from the Hallucination to
             // lookahead gives a·t² + 2b·t + c = 0, solved here with the halved-b form. Starting at
             // (0,0) on a segment to (10,0) with lookahead 3: a=100, b=0, c=-9, so t=0.3 and the
             // point is (3,0).

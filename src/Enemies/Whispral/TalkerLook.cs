@@ -10,7 +10,7 @@ using System;
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// Who the Whispral is currently listening to, and when to stop listening to them.
+    /// Who the Hallucination is currently listening to, and when to stop listening to them.
     ///
     /// A talker has to be within reach for it to be heard at all. The nearest talker heard in a tick is
     /// listened to, and kept for two to four seconds of silence after they were last heard.
@@ -36,14 +36,14 @@ namespace NorveLin.Enemies.Whispral
         /// <summary>Who it is listening to right now, if anyone.</summary>
         public T Talker { get; private set; }
 
-        /// <summary>How long they have been silent, for as long as they are the one being listened to.</summary>
+        /// <summary>Whether a talker that far away is within reach to be heard.</summary>
         public static bool InReach(float distance) => distance < Reach;
 
         /// <summary>How long they have been silent, for as long as they are the one being listened to.</summary>
         public float Silence { get; private set; }
 
         /// <summary>
-        /// A talker the Whispral heard this tick. Only the nearest one keeps its place for the tick, rather
+        /// A talker the Hallucination heard this tick. Only the nearest one keeps its place for the tick, rather
         /// than whoever it happened to hear first.
         /// </summary>
         public void Hear(T talker, float distance)

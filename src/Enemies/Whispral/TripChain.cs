@@ -1,5 +1,5 @@
 /*
- * Decides at each arrival whether the Whispral sets off on another trip, using a trip counter that
+ * Decides at each arrival whether the Hallucination sets off on another trip, using a trip counter that
  * Start sets to one and a count of requested chains. ChainNextArrival queues a guaranteed chain.
  * Arrive uses up one queued request if the cap allows, otherwise falls back to a one-in-three
  * roll, and reports how the decision was reached.
@@ -9,7 +9,7 @@ using System;
 namespace NorveLin.Enemies.Whispral
 {
     /// <summary>
-    /// Whether the Whispral goes again once it has arrived, and only once.
+    /// Whether the Hallucination goes again once it has arrived, and only once.
     ///
     /// After an arrival it may start a second trip: always if a chain was asked for, otherwise with a
     /// one-in-three chance. It never makes more than two trips.
@@ -82,7 +82,7 @@ namespace NorveLin.Enemies.Whispral
             /// <summary>Whether no more trips were allowed.</summary>
             public readonly bool Capped;
 
-            /// <summary>Whether it sent the Whispral out on another trip.</summary>
+            /// <summary>Whether it sent the Hallucination out on another trip.</summary>
             public readonly bool Chains;
 
             public Arrival(float roll, bool asked, bool capped, bool chains)

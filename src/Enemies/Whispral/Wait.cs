@@ -2,7 +2,7 @@ using System;
 
 namespace NorveLin.Enemies.Whispral {
 /// <summary>
-/// The Whispral waiting in place: how long it waits, whether it turns round
+/// The Hallucination waiting in place: how long it waits, whether it turns round
 /// first, and the glances it throws around meanwhile. Pure, driven by a roll.
 /// </summary>
 internal sealed class Wait
@@ -37,7 +37,7 @@ internal sealed class Wait
     /// <summary>
     /// Starts a new wait.
     /// </summary>
-    /// <returns>Whether the Whispral turns round first.</returns>
+    /// <returns>Whether the Hallucination turns round first.</returns>
     public bool Start()
     {
         Duration = Between(MinDuration, MaxDuration);
