@@ -70,13 +70,12 @@ internal static class Host
     public static readonly Player Ben = new(2, "Ben", "76561190000000002");
     public static readonly Player Cleo = new(3, "Cleo", "76561190000000003");
 
-    public static Camera Camera { get; private set; }
-
     /// <summary>The game's scene of a level, with the Hallucination prefab's parts the engine would load with it.</summary>
-    public static void Level()
+    public static Camera Level()
     {
-        Camera = GameHost.Level();
+        var camera = GameHost.Level();
         GameHost.DressHallucinationPrefab();
+        return camera;
     }
 
     /// <summary>The local player Ana connects and joins a room with Ben and Cleo, as its Master unless the room has one.</summary>
@@ -93,12 +92,12 @@ internal static class Host
     /// <summary>A level with Ana (the local player, at the origin, the camera on her looking toward -z), Ben and Cleo.</summary>
     public static (PlayerAvatar Ana, PlayerAvatar Ben, PlayerAvatar Cleo) Team()
     {
-        Level();
+        var camera = Level();
         Join();
         var ana = GameHost.Avatar(Ana, Vector3.zero);
-        Camera.transform.SetParent(ana.transform, false);
-        Camera.transform.localPosition = Vector3.up * 1.6f;
-        Camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        camera.transform.SetParent(ana.transform, false);
+        camera.transform.localPosition = Vector3.up * 1.6f;
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         return (ana, GameHost.Avatar(Ben, new Vector3(40f, 0f, 0f)), GameHost.Avatar(Cleo, new Vector3(-40f, 0f, 5f)));
     }
 
